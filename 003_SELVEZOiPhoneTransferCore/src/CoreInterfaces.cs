@@ -26,7 +26,7 @@ public interface IDeviceMediaSource
     /// <summary>
     /// Writes into the caller's stream; the caller owns and disposes it. Progress reports bytes.
     /// </summary>
-    Task CopyToAsync(string deviceId, MediaItem item, Stream destination, IProgress<long> bytesProgress, CancellationToken ct);
+    Task CopyToAsync(string deviceId, MediaItem item, Stream destination, IProgress<long>? bytesProgress = null, CancellationToken cancellationToken = default);
 }
 
 /// <summary>Mở rộng tùy chọn: quét tăng dần và quét sâu.</summary>
@@ -36,7 +36,7 @@ public interface IProgressiveDeviceMediaSource : IDeviceMediaSource
     /// Batches arrive through progress while scanning; deepRefresh requests a full rescan instead
     /// of a quick pass.
     /// </summary>
-    Task<IReadOnlyList<MediaItem>> GetMediaProgressiveAsync(string deviceId, bool deepRefresh, IProgress<MediaScanBatch> progress, CancellationToken ct);
+    Task<IReadOnlyList<MediaItem>> GetMediaProgressiveAsync(string deviceId, bool deepRefresh, IProgress<MediaScanBatch>? progress, CancellationToken ct);
 }
 
 /// <summary>Chẩn đoán lần truy cập thiết bị gần nhất.</summary>
@@ -58,7 +58,16 @@ public interface IConversionService
     /// <summary>
     /// jpegQuality applies only to the Jpeg profile; progress is a fraction.
     /// </summary>
-    Task ConvertAsync(string sourcePath, string destinationPath, ConversionProfile profile, int jpegQuality, bool preferHardware, IProgress<double> progress, CancellationToken ct);
+    Task ConvertAsync(string sourcePath, string destinationPath, ConversionProfile profile, int jpegQuality, bool preferHardware, IProgress<double>? progress, CancellationToken ct);
+
+    /// <summary>
+    /// Uses the quality and hardware values of default settings.
+    /// </summary>
+    Task ConvertAsync(ConversionRequest request, CancellationToken ct)
+    {
+        var defaults = new AppSettings();
+        return ConvertAsync(request.SourcePath, request.DestinationPath, request.Profile, defaults.JpegQuality, defaults.PreferHardwareEncoding, request.Progress, ct);
+    }
 }
 
 /// <summary>Lịch sử tải.</summary>

@@ -12,6 +12,8 @@ public enum MediaKind
     LivePhoto,
     Other,
     Audio,
+    Thumbnail,
+    Screenshot,
 }
 
 /// <summary>Nguồn vật lý media.</summary>

@@ -13,4 +13,4 @@ public sealed record ImportRecord(
     string DestinationPath,
     string ExportFormat,
     DateTimeOffset ExportedAt,
-    string? OptionalHash);
+    string? OptionalHash = null);

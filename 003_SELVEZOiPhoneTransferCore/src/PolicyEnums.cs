@@ -13,6 +13,7 @@ public enum ConflictPolicy
     KeepBoth,
     /// <summary>Hỏi từng lần.</summary>
     Ask,
+    Cancel,
 }
 
 /// <summary>
@@ -31,4 +32,5 @@ public enum ConversionProfile
     /// <summary>MP4 dung lượng nhỏ hơn.</summary>
     Mp4Smaller,
     Mp3Compatible,
+    Mp4LiveMotion,
 }

@@ -113,7 +113,7 @@ public sealed class AfcIPhoneMediaSource : IProgressiveDeviceMediaSource, IDevic
             var path = "/DCIM/" + folder;
             // Entries whose names classify as media are files at the DCIM root, not folders, so
             // they are not descended into.
-            if (MediaClassifier.Classify(folder) != MediaKind.Unknown) continue;
+            if (MediaClassifier.Classify(folder) != MediaKind.Other) continue;
             IReadOnlyList<string> names;
             // An unreadable folder is skipped without being counted, so the folder total reflects
             // only folders actually listed.
@@ -123,7 +123,7 @@ public sealed class AfcIPhoneMediaSource : IProgressiveDeviceMediaSource, IDevic
             {
                 ct.ThrowIfCancellationRequested();
                 var kind = MediaClassifier.Classify(name);
-                if (kind is MediaKind.Unknown or MediaKind.Thumbnail) { skipped++; continue; }
+                if (kind is MediaKind.Other or MediaKind.Thumbnail) { skipped++; continue; }
                 var id = path + "/" + name;
                 // A cached entry is reused by path alone, so a file replaced under the same name
                 // keeps its old size and time until a deep refresh.
@@ -156,15 +156,15 @@ public sealed class AfcIPhoneMediaSource : IProgressiveDeviceMediaSource, IDevic
         }
 
         var paired = PairLivePhotosByName(items);
-        var photos = paired.Count(x => x.Kind is MediaKind.Photo or MediaKind.LivePhotoStill);
+        var photos = paired.Count(x => x.Kind is MediaKind.Photo or MediaKind.LivePhoto);
         var videos = paired.Count(x => x.Kind == MediaKind.Video);
         var diagnostic = "✓ Apple AFC (USB) • " + folders.ToString("N0") + " thư mục DCIM • " + photos.ToString("N0") + " ảnh • " + videos.ToString("N0") + " video"
             + (skipped > 0 ? " • bỏ qua " + skipped.ToString("N0") + " file phụ" : "")
             + " • " + reads.ToString("N0") + " file mới đọc thông tin";
-        // Sent with Replace so listeners swap their incremental batches for the paired list, in
+        // Sent as complete so listeners swap their incremental batches for the paired list, in
         // which stills carry their videos.
-        progress?.Report(new MediaScanBatch(paired, folders, paired.Count, Done: false, Replace: true,
-            StatusLine: paired.Count > 0 ? "Đã tìm thấy " + paired.Count.ToString("N0") + " mục • quét hoàn tất" : "iPhone không có ảnh/video trong Camera Roll (DCIM)."));
+        progress?.Report(new MediaScanBatch(paired, folders, paired.Count, IsFromCache: false, IsComplete: true,
+            Status: paired.Count > 0 ? "Đã tìm thấy " + paired.Count.ToString("N0") + " mục • quét hoàn tất" : "iPhone không có ảnh/video trong Camera Roll (DCIM)."));
         return new ScanResult(paired, seen, diagnostic, reads);
 
         void Report(bool force = false)
@@ -176,8 +176,8 @@ public sealed class AfcIPhoneMediaSource : IProgressiveDeviceMediaSource, IDevic
                 batch.Clear();
                 return;
             }
-            progress.Report(new MediaScanBatch(batch.ToArray(), folders, items.Count, Done: false, Replace: false,
-                StatusLine: "Đã tìm thấy " + items.Count.ToString("N0") + " mục • " + folders.ToString("N0") + " thư mục DCIM • đang quét…"));
+            progress.Report(new MediaScanBatch(batch.ToArray(), folders, items.Count, IsFromCache: false, IsComplete: false,
+                Status: "Đã tìm thấy " + items.Count.ToString("N0") + " mục • " + folders.ToString("N0") + " thư mục DCIM • đang quét…"));
             batch.Clear();
         }
     }
@@ -229,7 +229,7 @@ public sealed class AfcIPhoneMediaSource : IProgressiveDeviceMediaSource, IDevic
     }
 
     /// <summary>A Live Photo pair is recognised by its sibling video (same folder, same stem).
-    /// Its still is re-tagged <see cref="MediaKind.LivePhotoStill"/> and carries the video as
+    /// Its still is re-tagged <see cref="MediaKind.LivePhoto"/> and carries the video as
     /// <see cref="MediaItem.CompanionSourceObjectId"/>.</summary>
     internal static IReadOnlyList<MediaItem> PairLivePhotosByName(IReadOnlyList<MediaItem> items)
     {
@@ -247,7 +247,7 @@ public sealed class AfcIPhoneMediaSource : IProgressiveDeviceMediaSource, IDevic
         var result = new List<MediaItem>(items.Count);
         foreach (var photo in items.Where(x => x.Kind == MediaKind.Photo))
             if (movies.TryGetValue(Key(photo), out var movie) && used.Add(movie.StableId))
-                result.Add(photo with { Kind = MediaKind.LivePhotoStill, CompanionSourceObjectId = movie.SourceObjectId, CompanionName = movie.OriginalName });
+                result.Add(photo with { Kind = MediaKind.LivePhoto, CompanionSourceObjectId = movie.SourceObjectId, CompanionName = movie.OriginalName });
             else result.Add(photo);
         // Paired videos are left out of the list because they travel with their still; unpaired
         // videos and other kinds remain.

@@ -87,7 +87,7 @@ public sealed class AppleWindowsDeviceStackDetector
         var state = (mobileDeviceDll, serviceImagePath) switch
         {
             { mobileDeviceDll: not null, serviceImagePath: not null } => AppleWindowsStackState.Available,
-            { mobileDeviceDll: null, serviceImagePath: null } => AppleWindowsStackState.Missing,
+            { mobileDeviceDll: null, serviceImagePath: null } => AppleWindowsStackState.NotFound,
             _ => AppleWindowsStackState.Partial
         };
         var diagnostic = state switch

@@ -124,7 +124,7 @@ public sealed class HybridIPhoneMediaSource : IProgressiveDeviceMediaSource, IDe
             final.Count,
             false,
             true,
-            $"{final.Count(x => x.Kind is MediaKind.Photo or MediaKind.LivePhoto):N0} ảnh • {final.Count(x => x.Kind == MediaKind.Video):N0} video • iCloud {final.Count(x => x.SourceKind is MediaSourceKind.ICloudLocal or MediaSourceKind.ICloudOptimized):N0} • hoàn tất"));
+            $"{final.Count(x => x.Kind is MediaKind.Photo or MediaKind.LivePhoto):N0} ảnh • {final.Count(x => x.Kind == MediaKind.Video):N0} video • iCloud {final.Count(x => x.SourceKind is MediaSourceKind.ICloudLocal or MediaSourceKind.ICloudPlaceholder):N0} • hoàn tất"));
         return final;
     }
 
@@ -132,7 +132,7 @@ public sealed class HybridIPhoneMediaSource : IProgressiveDeviceMediaSource, IDe
     {
         // An item counts as iCloud by its source kind or by an "icloud:" object id prefix,
         // compared case-insensitively; anything else is copied from USB with deviceId.
-        var isCloud = item.SourceKind is MediaSourceKind.ICloudLocal or MediaSourceKind.ICloudOptimized
+        var isCloud = item.SourceKind is MediaSourceKind.ICloudLocal or MediaSourceKind.ICloudPlaceholder
             || (item.SourceObjectId?.StartsWith("icloud:", StringComparison.OrdinalIgnoreCase) ?? false);
         return isCloud ? _icloud.CopyToAsync(item, destination, bytesProgress, ct) : _usb.CopyToAsync(deviceId, item, destination, bytesProgress, ct);
     }

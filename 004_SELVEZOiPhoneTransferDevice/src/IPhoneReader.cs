@@ -38,7 +38,7 @@ internal sealed class AfcSession : IAfcFileSystem, IDisposable
     public static AfcDeviceProbe Probe(string udid)
     {
         if (Native.LibimobiledeviceNative.idevice_new_with_options(out var device, udid, 2) != 0 || device == nint.Zero)
-            return new(udid, null, TrustState.PhoneNotDetected, "usbmuxd: không mở được thiết bị");
+            return new(udid, null, TrustState.Unavailable, "usbmuxd: không mở được thiết bị");
         try
         {
             string? name = null;
@@ -62,15 +62,15 @@ internal sealed class AfcSession : IAfcFileSystem, IDisposable
 
     /// <summary>
     /// Lockdown codes not listed here, including the pairing-setup codes -30, -4 and -2, map to
-    /// PhoneNotDetected.
+    /// Unavailable.
     /// </summary>
     internal static TrustState TrustFromLockdown(int code) => code switch
     {
         0 => TrustState.Trusted,
         -17 => TrustState.Locked,
-        -19 or -18 => TrustState.NeedsPhoneAction,
-        -20 or -21 or -29 or -31 => TrustState.NeedsPhoneAction,
-        _ => TrustState.PhoneNotDetected,
+        -19 or -18 => TrustState.NotTrusted,
+        -20 or -21 or -29 or -31 => TrustState.NotTrusted,
+        _ => TrustState.Unavailable,
     };
 
     /// <summary>
@@ -88,7 +88,7 @@ internal sealed class AfcSession : IAfcFileSystem, IDisposable
     internal static string MessageFor(TrustState state, string? name) => state switch
     {
         TrustState.Locked => $"{name ?? "iPhone"} đang khóa. Hãy mở khóa iPhone (nhập mật mã) và giữ màn hình sáng — app sẽ tự đọc lại.",
-        TrustState.NeedsPhoneAction => $"Trên {name ?? "iPhone"}, bấm \"Tin cậy\" (Trust) khi được hỏi rồi nhập mật mã. Nếu không thấy hỏi: rút cáp, mở khóa iPhone rồi cắm lại.",
+        TrustState.NotTrusted => $"Trên {name ?? "iPhone"}, bấm \"Tin cậy\" (Trust) khi được hỏi rồi nhập mật mã. Nếu không thấy hỏi: rút cáp, mở khóa iPhone rồi cắm lại.",
         _ => $"Không kết nối được {name ?? "iPhone"} qua Apple Mobile Device. Hãy rút/cắm lại cáp và mở khóa iPhone.",
     };
 
@@ -100,7 +100,7 @@ internal sealed class AfcSession : IAfcFileSystem, IDisposable
             // The handles are written straight into the session fields, so the catch-all Dispose
             // below can free whatever was opened before a failure.
             if (Native.LibimobiledeviceNative.idevice_new_with_options(out session._device, udid, 2) != 0 || session._device == nint.Zero)
-                throw new IPhoneAccessException(TrustState.PhoneNotDetected, MessageFor(TrustState.PhoneNotDetected, name));
+                throw new IPhoneAccessException(TrustState.Unavailable, MessageFor(TrustState.Unavailable, name));
             var lockdownResult = Native.LibimobiledeviceNative.lockdownd_client_new_with_handshake(session._device, out session._lockdown, Label);
             if (lockdownResult != 0)
             {
@@ -108,7 +108,7 @@ internal sealed class AfcSession : IAfcFileSystem, IDisposable
                 var message = IsPairingSetupFailure(lockdownResult) ? PairingSetupMessage(name) : MessageFor(trust, name);
                 // Code 0 never reaches this point, but the guard keeps a failed open from ever
                 // reporting Trusted.
-                throw new IPhoneAccessException(trust == TrustState.Trusted ? TrustState.PhoneNotDetected : trust, message, $"lockdown {lockdownResult}");
+                throw new IPhoneAccessException(trust == TrustState.Trusted ? TrustState.Unavailable : trust, message, $"lockdown {lockdownResult}");
             }
             lockdownResult = Native.LibimobiledeviceNative.lockdownd_start_service(session._lockdown, "com.apple.afc", out var service);
             // A failure to start the service is classified with the same lockdown mapping; a null

@@ -21,7 +21,7 @@ public static class LocalMediaSignatureProbe
    // length.
    return Probe(header[..read]);
   }
-  catch{return MediaKind.Unknown;}
+  catch{return MediaKind.Other;}
  }
  public static MediaKind Probe(ReadOnlySpan<byte> header)
  {
@@ -38,6 +38,6 @@ public static class LocalMediaSignatureProbe
    // unlisted brand falls through to Unknown.
    if(brand is "qt  " or "isom" or "iso2" or "mp41" or "mp42" or "M4V " or "avc1" or "hvc1" or "hev1")return MediaKind.Video;
   }
-  return MediaKind.Unknown;
+  return MediaKind.Other;
  }
 }

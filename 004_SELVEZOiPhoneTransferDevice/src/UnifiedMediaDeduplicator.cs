@@ -8,7 +8,7 @@ public static class UnifiedMediaDeduplicator
     {
         // Only these kinds are merged; everything else is discarded from the result.
         var media = input.Where(x => x.Kind is MediaKind.Photo or MediaKind.Video or MediaKind.LivePhoto or MediaKind.Screenshot).ToList();
-        // First pass keeps one item per asset id, preferring the Photos source; items without an
+        // First pass keeps one item per asset id, preferring the copy on the phone; items without an
         // id join the second pass as they are.
         return media
             .Where(x => !string.IsNullOrWhiteSpace(x.SourceAssetId))
@@ -24,9 +24,9 @@ public static class UnifiedMediaDeduplicator
 
     public static int SourcePreference(MediaItem item) => item.SourceKind switch
     {
-        MediaSourceKind.Photos => 0,
-        MediaSourceKind.DeviceFile => 1,
-        MediaSourceKind.Dcim => 2,
+        MediaSourceKind.UsbLocal => 0,
+        MediaSourceKind.ICloudLocal => 1,
+        MediaSourceKind.ICloudPlaceholder => 2,
         _ => 9
     };
 

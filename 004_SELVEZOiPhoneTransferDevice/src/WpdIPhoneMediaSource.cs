@@ -314,7 +314,7 @@ public sealed class WpdIPhoneMediaSource : IProgressiveDeviceMediaSource, IDevic
         // Maps a Live Photo sidecar path to its still's path, so the traversal can tell whether
         // the still was seen in this scan.
         var cachedSidecars = cachedItems
-            .Where(x => x.Kind == MediaKind.LivePhotoStill
+            .Where(x => x.Kind == MediaKind.LivePhoto
                 && !string.IsNullOrWhiteSpace(x.CompanionSourceObjectId)
                 && !string.IsNullOrWhiteSpace(x.SourceObjectId))
             .GroupBy(x => DeviceStorageDiscovery.NormalizePathKey(x.CompanionSourceObjectId!))
@@ -364,7 +364,7 @@ public sealed class WpdIPhoneMediaSource : IProgressiveDeviceMediaSource, IDevic
             }
 
             var kind = MediaClassifier.Classify(obj);
-            if (kind == MediaKind.Unknown)
+            if (kind == MediaKind.Other)
             {
                 unknownObjects++;
                 return;
@@ -372,7 +372,7 @@ public sealed class WpdIPhoneMediaSource : IProgressiveDeviceMediaSource, IDevic
 
             // Objects whose name does not classify as media are counted as
             // unresolved and skipped.
-            if (MediaClassifier.Classify(obj.Name) == MediaKind.Unknown)
+            if (MediaClassifier.Classify(obj.Name) == MediaKind.Other)
             {
                 unresolvedNames++;
                 return;
@@ -382,8 +382,8 @@ public sealed class WpdIPhoneMediaSource : IProgressiveDeviceMediaSource, IDevic
             // object with changed size or time gets a new id.
             var item = new MediaItem(
                 StableId(device.DeviceId ?? "device", obj.PersistentUniqueId ?? file, obj.Size, obj.Timestamp),
-                obj.Name, kind, obj.Size, obj.Timestamp, obj.Width, obj.Height, duration: obj.Duration,
-                sourceObjectId: file, persistentIdentifier: obj.PersistentUniqueId);
+                obj.Name, kind, obj.Size, obj.Timestamp, obj.Width, obj.Height, Duration: obj.Duration,
+                SourceObjectId: file, PersistentIdentifier: obj.PersistentUniqueId);
             all.Upsert(item);
             batch.Add(item);
             if (batch.Count >= ProgressiveBatchSize) FlushBatch();
@@ -472,7 +472,7 @@ public sealed class WpdIPhoneMediaSource : IProgressiveDeviceMediaSource, IDevic
         // Live Photo grouping runs on the whole snapshot after traversal, since a still and its
         // video can sit in different batches.
         var classified = MediaClassifier.GroupLivePhotos(all.Snapshot());
-        var photos = classified.Count(x => x.Kind is MediaKind.Photo or MediaKind.LivePhotoStill);
+        var photos = classified.Count(x => x.Kind is MediaKind.Photo or MediaKind.LivePhoto);
         var videos = classified.Count(x => x.Kind == MediaKind.Video);
         var audio = classified.Count(x => x.Kind == MediaKind.Audio);
         var storageName = roots.FirstOrDefault(DeviceStorageDiscovery.LooksLikeInternalStorage) != null

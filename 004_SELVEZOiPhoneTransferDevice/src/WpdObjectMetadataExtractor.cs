@@ -34,7 +34,7 @@ public static class WpdObjectMetadataExtractor
 
         // The first candidate that classifies as known media wins, so "IMG_0001.HEIC" beats an
         // extensionless driver name even if the latter came first.
-        string name = candidateNames.FirstOrDefault(x => MediaClassifier.Classify(x) != MediaKind.Unknown)
+        string name = candidateNames.FirstOrDefault(x => MediaClassifier.Classify(x) != MediaKind.Other)
             ?? candidateNames.FirstOrDefault()
             ?? fallbackName;
 

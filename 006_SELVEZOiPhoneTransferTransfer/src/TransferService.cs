@@ -37,8 +37,8 @@ public sealed class TransferService : ITransferService, IDisposable
         ct.ThrowIfCancellationRequested();
         var job = new TransferJob(Guid.NewGuid(), request);
         job.PropertyChanged += (_, _) => JobUpdated?.Invoke(this, job);
-        // A job added while paused starts as Pending, so Resume will move it back to Queued.
-        if (!_pause.IsSet) job.State = TransferState.Pending;
+        // A job added while paused starts as Paused, so Resume will move it back to Queued.
+        if (!_pause.IsSet) job.State = TransferState.Paused;
         lock (_jobs) _jobs.Add(job);
 
         _queue.Enqueue(job);
@@ -50,15 +50,15 @@ public sealed class TransferService : ITransferService, IDisposable
     public void Pause()
     {
         _pause.Reset();
-        // Only Queued jobs become Pending; a Running job keeps going until it finishes or is
+        // Only Queued jobs become Paused; a running job keeps going until it finishes or is
         // cancelled.
-        foreach (var job in Jobs.Where(x => x.State is TransferState.Queued or TransferState.Pending or TransferState.Running))
-            if (job.State == TransferState.Queued) job.State = TransferState.Pending;
+        foreach (var job in Jobs.Where(x => x.State is TransferState.Queued or TransferState.Paused or TransferState.Preparing or TransferState.Copying or TransferState.Converting or TransferState.Verifying))
+            if (job.State == TransferState.Queued) job.State = TransferState.Paused;
     }
 
     public void Resume()
     {
-        foreach (var job in Jobs.Where(x => x.State == TransferState.Pending)) job.State = TransferState.Queued;
+        foreach (var job in Jobs.Where(x => x.State == TransferState.Paused)) job.State = TransferState.Queued;
         _pause.Set();
     }
 
@@ -82,9 +82,9 @@ public sealed class TransferService : ITransferService, IDisposable
     private static void CancelJob(TransferJob job)
     {
         // Jobs that have already finished are left unchanged, so cancelling twice does nothing.
-        if (job.State is TransferState.Done or TransferState.Failed or TransferState.Cancelled) return;
+        if (job.State is TransferState.Completed or TransferState.Failed or TransferState.Cancelled) return;
         job.Cancellation.Cancel();
-        if (job.State is TransferState.Pending or TransferState.Queued)
+        if (job.State is TransferState.Paused or TransferState.Queued)
         {
             job.State = TransferState.Cancelled;
             job.Status = "Đã hủy";

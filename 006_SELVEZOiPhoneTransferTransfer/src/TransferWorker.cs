@@ -64,9 +64,9 @@ public sealed class TransferWorker
             // under the real name.
             if (File.Exists(partial)) File.Delete(partial);
 
-            if (r.Profile == ConversionProfile.OriginalCopy)
+            if (r.Profile == ConversionProfile.KeepOriginal)
             {
-                job.State = TransferState.Transferring; job.Status = "Đang sao chép";
+                job.State = TransferState.Copying; job.Status = "Đang sao chép";
                 await using var output = new FileStream(partial, FileMode.Create, FileAccess.Write, FileShare.None, 1024 * 1024, true);
                 // Copying fills 0 to 94 percent of progress and the remaining part is left for
                 // finalizing. With an unknown size (0) progress stays at 50 percent.
@@ -77,7 +77,7 @@ public sealed class TransferWorker
             else
             {
                 Directory.CreateDirectory(StoragePaths.Temp);
-                job.State = TransferState.Transferring; job.Status = "Đang lấy file từ iPhone";
+                job.State = TransferState.Copying; job.Status = "Đang lấy file từ iPhone";
                 await using (var output = new FileStream(sourceTemp, FileMode.Create, FileAccess.Write, FileShare.None, 1024 * 1024, true))
                 {
                     // When converting, fetching fills 0 to 45 percent and conversion fills 45 to
@@ -97,11 +97,11 @@ public sealed class TransferWorker
                 }
                 // History records what was actually written, which is the original type after a
                 // conversion fallback.
-                if (keepOriginalType) actualProfile = ConversionProfile.OriginalCopy;
+                if (keepOriginalType) actualProfile = ConversionProfile.KeepOriginal;
             }
-            job.State = TransferState.Finalizing; job.Status = "Đang hoàn tất"; ct.ThrowIfCancellationRequested();
+            job.State = TransferState.Verifying; job.Status = "Đang hoàn tất"; ct.ThrowIfCancellationRequested();
             EnsureNonEmpty(partial, "File tạm không hợp lệ.");
-            if (r.Profile == ConversionProfile.OriginalCopy)
+            if (r.Profile == ConversionProfile.KeepOriginal)
                 EnsureCompleteSource(partial, r.Item.FileSize);
             // Commit must come before the timestamp and the companion export, because the
             // companion's conflict check relies on this session's written names.
@@ -157,7 +157,7 @@ public sealed class TransferWorker
         var companion = new MediaItem(r.Item.StableId + "-motion", companionName, MediaKind.Video, 0, r.Item.CaptureTime, null, null, null, null, r.Item.CompanionSourceObjectId, null, null, r.Item.SourceKind, r.Item.CloudAvailability, r.Item.SourceAssetId);
         // The companion is kept as the original only when the photo itself is; otherwise it is
         // converted to MP4.
-        var companionProfile = r.Profile == ConversionProfile.OriginalCopy ? ConversionProfile.OriginalCopy : ConversionProfile.Mp4LiveMotion;
+        var companionProfile = r.Profile == ConversionProfile.KeepOriginal ? ConversionProfile.KeepOriginal : ConversionProfile.Mp4LiveMotion;
         var companionDesired = Path.Combine(r.DestinationDirectory, GetOutputName(companionName, companionProfile));
         var companionFinal = await ResolveTargetAsync(resolver, companionDesired, r.ConflictPolicy, companion.StableId, job, conflict, ct);
         if (companionFinal is null) return false;
@@ -166,7 +166,7 @@ public sealed class TransferWorker
         try
         {
             SafeDelete(companionPartial);
-            if (companionProfile == ConversionProfile.OriginalCopy)
+            if (companionProfile == ConversionProfile.KeepOriginal)
             {
                 await using var companionOut = new FileStream(companionPartial, FileMode.Create, FileAccess.Write, FileShare.None, 1024 * 1024, true);
                 await _source.CopyToAsync(r.DeviceId, companion, companionOut, cancellationToken: ct);
@@ -200,10 +200,10 @@ public sealed class TransferWorker
         var stem = Path.GetFileNameWithoutExtension(original);
         return profile switch
         {
-            ConversionProfile.JpegStandard => stem + ".jpg",
-            ConversionProfile.PngLossless => stem + ".png",
-            ConversionProfile.Mp4Standard or ConversionProfile.Mp4LiveMotion => stem + ".mp4",
-            ConversionProfile.Mp3Audio => stem + ".mp3",
+            ConversionProfile.Jpeg => stem + ".jpg",
+            ConversionProfile.Png => stem + ".png",
+            ConversionProfile.Mp4Compatible or ConversionProfile.Mp4Smaller or ConversionProfile.Mp4LiveMotion => stem + ".mp4",
+            ConversionProfile.Mp3Compatible => stem + ".mp3",
             _ => Path.GetFileName(original)
         };
     }
@@ -226,9 +226,9 @@ public sealed class TransferWorker
             if (profile is ConversionProfile.Mp4LiveMotion) return (final, partial, false);
             // Only video and audio conversions fall back to the original; image conversion
             // failures propagate and fail the job.
-            if (profile is not (ConversionProfile.Mp4Standard or ConversionProfile.Mp3Audio)) throw;
+            if (profile is not (ConversionProfile.Mp4Compatible or ConversionProfile.Mp4Smaller or ConversionProfile.Mp3Compatible)) throw;
             var policy = EffectivePolicy(job.Request, conflict);
-            if (policy == ConflictPolicy.SkipExisting)
+            if (policy == ConflictPolicy.Skip)
             {
                 // Under skip, the fallback keeps the converted name. If that name already exists
                 // the job is skipped; otherwise the source is fetched again into the deleted temp
@@ -236,7 +236,7 @@ public sealed class TransferWorker
                 // throws.
                 if (File.Exists(final)) return (null!, partial, false);
                 Directory.CreateDirectory(StoragePaths.Temp);
-                job.State = TransferState.Transferring; job.Status = "Đang lấy file gốc dự phòng";
+                job.State = TransferState.Copying; job.Status = "Đang lấy file gốc dự phòng";
                 await using (var fallback = new FileStream(source, FileMode.Create, FileAccess.Write, FileShare.None, 1024 * 1024, true))
                     await _source.CopyToAsync(job.Request.DeviceId, job.Request.Item, fallback, cancellationToken: ct);
                 EnsureCompleteSource(source, job.Request.Item.FileSize);
@@ -249,7 +249,7 @@ public sealed class TransferWorker
             final = await ResolveTargetAsync(resolver, desired, policy, ownerId, job, conflict, ct);
             if (final is null) return (final!, partial, false);
             partial = PartialFilePath.Create(final);
-            job.State = TransferState.Transferring; job.Status = "Đang xuất file gốc dự phòng";
+            job.State = TransferState.Copying; job.Status = "Đang xuất file gốc dự phòng";
             await using (var output = new FileStream(partial, FileMode.Create, FileAccess.Write, FileShare.None, 1024 * 1024, true))
             {
                 var copy = new Progress<long>(n => job.Progress = job.Request.Item.FileSize > 0 ? Math.Min(0.94, n / (double)job.Request.Item.FileSize * 0.94) : 0.5);
@@ -257,7 +257,7 @@ public sealed class TransferWorker
                 await output.FlushAsync(ct);
             }
             EnsureCompleteSource(partial, job.Request.Item.FileSize);
-            job.State = TransferState.Finalizing; job.Status = "Đang hoàn tất";
+            job.State = TransferState.Verifying; job.Status = "Đang hoàn tất";
             // Setting Error here is what makes the final status read "kept original" instead of
             // plain "done".
             job.Error = "Chuyển đổi thất bại. Đã giữ file gốc thay vì bỏ qua item.\n";
@@ -296,7 +296,7 @@ public sealed class TransferWorker
                     job.Status = prev;
                     // Any choice other than skip or overwrite, including Ask itself, is treated as
                     // keep both, so the stored decision is never Ask.
-                    decision = answer.Choice is ConflictPolicy.SkipExisting or ConflictPolicy.Overwrite ? answer.Choice : ConflictPolicy.KeepBoth;
+                    decision = answer.Choice is ConflictPolicy.Skip or ConflictPolicy.Replace ? answer.Choice : ConflictPolicy.KeepBoth;
                     if (answer.ApplyToAll) _rememberedAnswer = decision;
                 }
             }
@@ -314,13 +314,13 @@ public sealed class TransferWorker
 
     private string? ResolveTarget(FilenameConflictResolver resolver, string desired, ConflictPolicy policy, string ownerId)
     {
-        if (policy is ConflictPolicy.SkipExisting or ConflictPolicy.Overwrite)
+        if (policy is ConflictPolicy.Skip or ConflictPolicy.Replace)
         {
             // If this same item already produced a file in the same folder with the same
             // extension, skip returns null and overwrite reuses that exact path, even if the user
             // renamed nothing; this keeps a retry from creating a second copy.
             if (_ownerOutputs.TryGetValue(ownerId, out var existingOwnOutput) && File.Exists(existingOwnOutput) && SameFolderAndExtension(existingOwnOutput, desired))
-                return policy == ConflictPolicy.Overwrite ? existingOwnOutput : null;
+                return policy == ConflictPolicy.Replace ? existingOwnOutput : null;
             // Skip and overwrite never apply to a target that another item claimed this session;
             // that case falls back to keep both.
             if (_writtenThisSession.TryGetValue(desired, out var claimerInSession) && claimerInSession != ownerId)
@@ -338,7 +338,7 @@ public sealed class TransferWorker
     {
         // Replacing an existing file is allowed only under overwrite; otherwise the move throws if
         // the target appeared meanwhile.
-        File.Move(partial, final, policy == ConflictPolicy.Overwrite);
+        File.Move(partial, final, policy == ConflictPolicy.Replace);
         _writtenThisSession[final] = ownerId;
         _ownerOutputs[ownerId] = final;
     }

@@ -56,7 +56,7 @@ public sealed class IPhoneConnectionCheck
         {
             // The driver stack is only inspected after a failed probe, to choose between the
             // driver message and the plain "not found" message.
-            return _usbStack().State == AppleWindowsStackState.Missing
+            return _usbStack().State == AppleWindowsStackState.NotFound
                 ? new IPhoneConnection(IPhoneConnectionState.NoUsbDriver, null, "", tools.AfcClientPath, NoDriverMessage)
                 : new IPhoneConnection(IPhoneConnectionState.NotFound, null, "", tools.AfcClientPath,
                     "Không thấy iPhone. Cắm cáp USB, mở khóa iPhone và bấm “Tin cậy” nếu được hỏi, rồi thử lại.");

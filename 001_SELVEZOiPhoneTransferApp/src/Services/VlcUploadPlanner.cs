@@ -57,7 +57,7 @@ public sealed class VlcUploadPlanner
                 // The first six hex digits of the track id keep converted files with the same
                 // source name from overwriting each other.
                 string destination = Path.Combine(playlistFolder, VlcMusicTransferService.SafeName(Path.GetFileNameWithoutExtension(track.SourcePath), "Track") + "_" + track.Id.ToString("N")[..6] + ".m4a");
-                await _audio.PrepareAsync(track.SourcePath, destination, AudioPreparationProfile.Max256, ct);
+                await _audio.PrepareAsync(track.SourcePath, destination, AudioPreparationProfile.Aac256, ct);
                 track.PreparedPath = destination; track.State = MusicTrackState.Ready; track.StatusText = "Sẵn sàng • AAC 256 kbps";
                 plan.Add(new VlcPlannedTrack(track, destination, Path.GetFileNameWithoutExtension(track.SourcePath) + ".m4a"));
             }

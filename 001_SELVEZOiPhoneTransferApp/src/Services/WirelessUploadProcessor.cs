@@ -59,7 +59,7 @@ public sealed class WirelessUploadProcessor
             // If the chosen policy returns a path another upload already holds, fall back to a
             // numbered backup name instead.
             if (final != null && _inFlight.Contains(final))
-                final = fsFinder.Resolve(desired, ConflictPolicy.Backup);
+                final = fsFinder.Resolve(desired, ConflictPolicy.KeepBoth);
             if (final != null)
                 _inFlight.Add(final);
         }
@@ -81,7 +81,7 @@ public sealed class WirelessUploadProcessor
         {
             SafeDelete(partial);
 
-            if (profile == ConversionProfile.Original)
+            if (profile == ConversionProfile.KeepOriginal)
             {
                 await using var output = new FileStream(partial, FileMode.Create, FileAccess.Write,
                     FileShare.None, 1024 * 1024, useAsync: true);
@@ -109,7 +109,7 @@ public sealed class WirelessUploadProcessor
             if (!File.Exists(partial) || new FileInfo(partial).Length == 0)
                 throw new IOException("File nhận được không hợp lệ.");
 
-            File.Move(partial, final, overwrite: settings.ConflictPolicy == ConflictPolicy.Overwrite);
+            File.Move(partial, final, overwrite: settings.ConflictPolicy == ConflictPolicy.Replace);
 
             if (captureTime is { } capture)
             {
@@ -118,7 +118,7 @@ public sealed class WirelessUploadProcessor
                 catch { }
             }
             progress?.Report(1);
-            return new WirelessUploadResult(final, profile != ConversionProfile.Original, false);
+            return new WirelessUploadResult(final, profile != ConversionProfile.KeepOriginal, false);
         }
         catch
         {
@@ -169,9 +169,9 @@ public sealed class WirelessUploadProcessor
         string stem = Path.GetFileNameWithoutExtension(original);
         return profile switch
         {
-            ConversionProfile.PhotoJpeg => stem + ".jpg",
-            ConversionProfile.PhotoPng => stem + ".png",
-            ConversionProfile.VideoAvcMp4 or ConversionProfile.VideoHevcMp4 => stem + ".mp4",
+            ConversionProfile.Jpeg => stem + ".jpg",
+            ConversionProfile.Png => stem + ".png",
+            ConversionProfile.Mp4Compatible or ConversionProfile.Mp4Smaller => stem + ".mp4",
             _ => Path.GetFileName(original)
         };
     }

@@ -15,7 +15,7 @@ public sealed class WpfConflictPrompt : IConflictPrompt
         var app = Application.Current;
         // With no WPF application there is no UI to ask, so the default is a backup copy.
         if (app is null)
-            return Task.FromResult(new ConflictAnswer(ConflictPolicy.Backup, false));
+            return Task.FromResult(new ConflictAnswer(ConflictPolicy.KeepBoth, false));
 
         return app.Dispatcher.InvokeAsync(() =>
         {

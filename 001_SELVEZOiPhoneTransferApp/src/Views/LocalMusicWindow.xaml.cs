@@ -128,15 +128,15 @@ public partial class LocalMusicWindow : Window
         {
             case VlcCheckState.Ready:
                 return (connection, service);
-            case VlcCheckState.NotInstalled:
+            case VlcCheckState.AppMissing:
                 status("Trên iPhone chưa có VLC for Mobile.");
                 new VlcGuideWindow(needsInstall: true) { Owner = owner }.ShowDialog();
                 return null;
-            case VlcCheckState.Locked:
+            case VlcCheckState.DeviceLocked:
                 status("iPhone đang khóa hoặc chưa tin cậy máy tính.");
                 MessageBox.Show(owner, "Mở khóa iPhone (và bấm “Tin cậy” nếu được hỏi), rồi thử lại.", "iPhone đang khóa", MessageBoxButton.OK, MessageBoxImage.Information);
                 return null;
-            case VlcCheckState.Disconnected:
+            case VlcCheckState.DeviceNotFound:
                 status("Mất kết nối iPhone. Kiểm tra cáp rồi thử lại.");
                 return null;
             default:
@@ -278,8 +278,8 @@ public partial class LocalMusicWindow : Window
         {
             lines.Add(outcome switch
             {
-                DocumentsOutcome.UnknownApp => "Dừng lại vì không truy cập được VLC trên iPhone (VLC vừa bị gỡ hoặc đang cập nhật?).",
-                DocumentsOutcome.Locked => "Dừng lại vì iPhone bị khóa. Mở khóa rồi bấm chép lại — bài đã chép sẽ được bỏ qua.",
+                DocumentsOutcome.AppNotAvailable => "Dừng lại vì không truy cập được VLC trên iPhone (VLC vừa bị gỡ hoặc đang cập nhật?).",
+                DocumentsOutcome.DeviceLocked => "Dừng lại vì iPhone bị khóa. Mở khóa rồi bấm chép lại — bài đã chép sẽ được bỏ qua.",
                 _ => "Dừng lại vì mất kết nối iPhone (cáp bị rút?). Cắm lại rồi bấm chép lại — bài đã chép sẽ được bỏ qua.",
             });
 

@@ -1,0 +1,30 @@
+using System.Runtime.CompilerServices;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace SELVEZO.iPhoneTransfer.Tests;
+
+/// <summary>
+/// Points LocalApplicationData (XDG_DATA_HOME here) at a temporary folder before any test runs, so
+/// no test writes into the real profile.
+/// </summary>
+internal static class TestEnvironment
+{
+    public static readonly string Root = Path.Combine(Path.GetTempPath(), "selvezo-tests-" + Guid.NewGuid().ToString("N")[..8]);
+
+    [ModuleInitializer]
+    internal static void Init()
+    {
+        Directory.CreateDirectory(Root);
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Root, "data"));
+        AppDomain.CurrentDomain.ProcessExit += (_, _) => { try { Directory.Delete(Root, true); } catch { } };
+    }
+
+    /// <summary>A new empty folder under the test root.</summary>
+    public static string NewFolder(string name = "t")
+    {
+        var path = Path.Combine(Root, name + "-" + Guid.NewGuid().ToString("N")[..8]);
+        Directory.CreateDirectory(path);
+        return path;
+    }
+}
