@@ -9,5 +9,5 @@ internal interface IAfcFileSystem
     /// Paths are device-side AFC paths, not Windows paths.
     /// </summary>
     IReadOnlyList<string> ReadDirectory(string path, CancellationToken ct);
-    AfcFileInfo GetFileInfo(string path, CancellationToken ct);
+    AfcFileInfo? GetFileInfo(string path, CancellationToken ct);
 }

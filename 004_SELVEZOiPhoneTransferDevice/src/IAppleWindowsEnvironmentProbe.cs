@@ -8,7 +8,7 @@ namespace SELVEZO.iPhoneTransfer.Device;
 /// </summary>
 public interface IAppleWindowsEnvironmentProbe
 {
-    string GetEnvironmentFolder(Environment.SpecialFolder folder);
+    string? GetEnvironmentFolder(Environment.SpecialFolder folder);
     object? GetRegistryValue(string keyName, string valueName);
     bool FileExists(string path);
 }

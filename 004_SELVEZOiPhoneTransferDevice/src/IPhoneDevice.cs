@@ -3,7 +3,7 @@ using System.Text.Json;
 
 namespace SELVEZO.iPhoneTransfer.Device;
 
-public sealed record LibimobiledeviceTools(bool Available, string IdeviceIdPath, string IdeviceInfoPath, string IdevicePairPath, string AfcClientPath, string Diagnostic);
+public sealed record LibimobiledeviceTools(bool Available, string? IdeviceIdPath, string? IdeviceInfoPath, string? IdevicePairPath, string? AfcClientPath, string Diagnostic);
 public sealed record IPhoneDeviceInfo(string Udid, string Name, string ProductType, string ProductVersion, bool PairingValidated, string PairingDiagnostic);
 
 /// <summary>

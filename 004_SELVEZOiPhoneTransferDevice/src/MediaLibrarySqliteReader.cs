@@ -10,7 +10,7 @@ namespace SELVEZO.iPhoneTransfer.Device;
 /// </summary>
 public sealed class MediaLibrarySqliteReader
 {
-    public async Task<(IReadOnlyList<DeviceMusicTrack> Tracks, IReadOnlyList<DeviceMusicPlaylist> Playlists, bool HealthyQuickCheck, bool TrackSchemaSupported, bool PlaylistSchemaSupported, IReadOnlyList<string> Tables, IReadOnlyList<string> Notes)> ReadAsync(string dbPath, CancellationToken ct)
+    public async Task<(IReadOnlyList<DeviceMusicTrack> Tracks, IReadOnlyList<DeviceMusicPlaylist> Playlists, bool DatabaseHealthy, bool HasTrackSchema, bool HasPlaylistSchema, IReadOnlyList<string> Tables, IReadOnlyList<string> Notes)> ReadAsync(string dbPath, CancellationToken ct)
     {
         if (!File.Exists(dbPath)) throw new FileNotFoundException("Không tìm thấy bản copy MediaLibrary.sqlitedb.", dbPath);
 
