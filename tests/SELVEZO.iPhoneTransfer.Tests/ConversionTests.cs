@@ -28,7 +28,7 @@ public class ConversionTests
         service.KeepLocation = () => true;
         var png = Path.Combine(folder, "out.png");
         var progress = new List<double>();
-        await service.ConvertAsync(source, png, ConversionProfile.Png, 80, true, new SyncProgress(progress), default);
+        await service.ConvertAsync(source, png, ConversionProfile.Png, 80, true, new InlineProgress<double>(progress.Add), default);
         Assert.Equal("png", TestMedia.Codecs(png));
         Assert.Contains((ushort)0x8825, TestMedia.Ifd0(TestMedia.PngExif(png)!).Keys);
         Assert.Equal([0d, 1d], progress);
@@ -86,10 +86,5 @@ public class ConversionTests
         Assert.False(ImageMetadataTransfer.TryCopy(JpegWithExif(folder), text));
         Assert.Equal(before, File.ReadAllBytes(output));
         Assert.Equal("text", File.ReadAllText(text));
-    }
-
-    private sealed class SyncProgress(List<double> values) : IProgress<double>
-    {
-        public void Report(double value) => values.Add(value);
     }
 }

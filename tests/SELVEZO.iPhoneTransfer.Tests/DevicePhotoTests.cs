@@ -248,11 +248,6 @@ public class DevicePhotoTests
 
     private static byte[] Ftyp(string brand) => [0, 0, 0, 24, .. "ftyp"u8, .. System.Text.Encoding.ASCII.GetBytes(brand)];
 
-    private sealed class InlineProgress<T>(Action<T> report) : IProgress<T>
-    {
-        public void Report(T value) => report(value);
-    }
-
     private sealed class FakeAfc : IAfcFileSystem
     {
         private readonly Dictionary<string, AfcFileInfo> _files = new();

@@ -124,3 +124,57 @@ internal sealed class FolderSource(string deviceId = "test-device") : IDeviceMed
         await input.CopyToAsync(destination, cancellationToken);
     }
 }
+
+/// <summary>Reports on the caller's thread, unlike Progress&lt;T&gt;.</summary>
+internal sealed class InlineProgress<T>(Action<T> report) : IProgress<T>
+{
+    public void Report(T value) => report(value);
+}
+
+/// <summary>
+/// The stand-in iPhone of stubs/libimobiledevice: its tools first on PATH and a phone folder in
+/// IPHONE_STANDIN_DIR, both undone on Dispose.
+/// </summary>
+internal sealed class StandInPhone : IDisposable
+{
+    public const string Udid = "00008110-STANDIN";
+    public static readonly string Tools = Path.Combine(RepositoryRoot(), "stubs", "libimobiledevice");
+    private readonly string? _path = Environment.GetEnvironmentVariable("PATH");
+
+    public StandInPhone(bool withTools = true)
+    {
+        Root = TestEnvironment.NewFolder("phone");
+        Device("");
+        Environment.SetEnvironmentVariable("IPHONE_STANDIN_DIR", Root);
+        if (withTools) Environment.SetEnvironmentVariable("PATH", Tools + Path.PathSeparator + _path);
+    }
+
+    public string Root { get; }
+
+    public void Device(string extra) => File.WriteAllText(Path.Combine(Root, "device.txt"),
+        $"UniqueDeviceID: {Udid}\nDeviceName: Test iPhone\nProductType: iPhone15,2\nProductVersion: 17.5\n{extra}");
+
+    /// <summary>Writes a file under afc/ (or any folder of the phone) and returns its full path.</summary>
+    public string Write(string relative, string content)
+    {
+        var path = Path.Combine(Root, relative);
+        Directory.CreateDirectory(Path.GetDirectoryName(path)!);
+        File.WriteAllText(path, content);
+        return path;
+    }
+
+    public void Disconnect() => Environment.SetEnvironmentVariable("IPHONE_STANDIN_DIR", null);
+
+    public void Dispose()
+    {
+        Disconnect();
+        Environment.SetEnvironmentVariable("PATH", _path);
+    }
+
+    private static string RepositoryRoot()
+    {
+        var dir = AppContext.BaseDirectory;
+        while (!File.Exists(Path.Combine(dir, "SELVEZO.iPhoneTransfer.sln"))) dir = Path.GetDirectoryName(dir)!;
+        return dir;
+    }
+}
