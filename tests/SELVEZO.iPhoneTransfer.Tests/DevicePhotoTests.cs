@@ -13,19 +13,10 @@ public class DevicePhotoTests
     private static MediaItem Item(string name, MediaKind kind, int seconds = 0, MediaSourceKind source = MediaSourceKind.UsbLocal, string? asset = null, long size = 10)
         => new(name + "|" + source, name, kind, size, T0.AddSeconds(seconds), SourceObjectId: "src:" + name, SourceKind: source, SourceAssetId: asset);
 
-    /// <summary>An iCloud Photos folder under a Pictures folder, as iCloud for Windows makes it.</summary>
-    private static (WindowsICloudPhotosMediaSource Source, string Photos) ICloud(ICloudPlaceholderService? placeholders = null)
-    {
-        var pictures = TestEnvironment.NewFolder("pictures");
-        var photos = Directory.CreateDirectory(Path.Combine(pictures, "iCloud Photos", "Photos")).FullName;
-        var locator = new ICloudPhotosRootLocator(null, pictures, TestEnvironment.NewFolder("user"), () => []);
-        return (new WindowsICloudPhotosMediaSource(locator, placeholders ?? new WindowsCloudPlaceholderService()), photos);
-    }
-
     [Fact]
     public async Task ICloudPhotosAreImportedThroughTheHybridSourceAndArriveConverted()
     {
-        var (icloud, photos) = ICloud();
+        var (icloud, photos) = TestMedia.ICloud();
         TestMedia.Jpeg(photos, "IMG_0100.JPG");
         TestMedia.Video(Directory.CreateDirectory(Path.Combine(photos, "2024")).FullName, "IMG_0101.MOV");
         File.WriteAllText(Path.Combine(photos, "IMG_0100.AAE"), "edits");
@@ -52,8 +43,8 @@ public class DevicePhotoTests
     [Fact]
     public async Task ICloudPlaceholderIsDownloadedOnlyAfterConsent()
     {
-        var placeholders = new FakePlaceholders();
-        var (icloud, photos) = ICloud(placeholders);
+        var placeholders = new FakePlaceholders(_ => true);
+        var (icloud, photos) = TestMedia.ICloud(placeholders);
         File.WriteAllText(Path.Combine(photos, "IMG_1.JPG"), "jpeg");
         var item = Assert.Single(await icloud.EnumerateAsync(null, default));
         Assert.Equal((MediaSourceKind.ICloudPlaceholder, CloudAvailability.Placeholder), (item.SourceKind, item.CloudAvailability));
@@ -74,7 +65,7 @@ public class DevicePhotoTests
     [Fact]
     public async Task HybridMergesBatchesPairsAcrossSourcesAndReportsCompleteOnce()
     {
-        var (icloud, photos) = ICloud();
+        var (icloud, photos) = TestMedia.ICloud();
         var movie = Path.Combine(photos, "IMG_0009.MOV");
         File.WriteAllText(movie, "mov");
         File.SetLastWriteTime(movie, T0.AddSeconds(1).LocalDateTime);
@@ -280,12 +271,5 @@ public class DevicePhotoTests
             progress?.Report(new MediaScanBatch(items, 1, items.Length, false, true, "done"));
             return Task.FromResult<IReadOnlyList<MediaItem>>(items);
         }
-    }
-
-    private sealed class FakePlaceholders : ICloudPlaceholderService
-    {
-        public List<string> Hydrated { get; } = new();
-        public CloudPlaceholderState Inspect(string path) => new(true, false, false, false, !Hydrated.Contains(path), "offline");
-        public Task HydrateAsync(string path, CancellationToken ct) { Hydrated.Add(path); return Task.CompletedTask; }
     }
 }

@@ -1,6 +1,7 @@
 using System.Buffers.Binary;
 using System.Diagnostics;
 using SELVEZO.iPhoneTransfer.Core;
+using SELVEZO.iPhoneTransfer.Device;
 
 namespace SELVEZO.iPhoneTransfer.Tests;
 
@@ -87,6 +88,15 @@ internal static class TestMedia
             pos += 12 + length;
         }
         return null;
+    }
+
+    /// <summary>An iCloud Photos folder under a Pictures folder, as iCloud for Windows makes it.</summary>
+    public static (WindowsICloudPhotosMediaSource Source, string Photos) ICloud(ICloudPlaceholderService? placeholders = null)
+    {
+        var pictures = TestEnvironment.NewFolder("pictures");
+        var photos = Directory.CreateDirectory(Path.Combine(pictures, "iCloud Photos", "Photos")).FullName;
+        var locator = new ICloudPhotosRootLocator(null, pictures, TestEnvironment.NewFolder("user"), () => []);
+        return (new WindowsICloudPhotosMediaSource(locator, placeholders ?? new WindowsCloudPlaceholderService()), photos);
     }
 
     public static async Task Until(Func<bool> condition, int seconds = 60)
@@ -177,4 +187,12 @@ internal sealed class StandInPhone : IDisposable
         while (!File.Exists(Path.Combine(dir, "SELVEZO.iPhoneTransfer.sln"))) dir = Path.GetDirectoryName(dir)!;
         return dir;
     }
+}
+
+/// <summary>Files that isPlaceholder picks are still on iCloud until hydrated.</summary>
+internal sealed class FakePlaceholders(Func<string, bool> isPlaceholder) : ICloudPlaceholderService
+{
+    public List<string> Hydrated { get; } = new();
+    public CloudPlaceholderState Inspect(string path) => new(true, false, false, false, isPlaceholder(path) && !Hydrated.Contains(path), "offline");
+    public Task HydrateAsync(string path, CancellationToken ct) { Hydrated.Add(path); return Task.CompletedTask; }
 }

@@ -2,8 +2,6 @@ using SELVEZO.iPhoneTransfer.Device;
 
 namespace SELVEZO.iPhoneTransfer.App.Services;
 
-public enum IPhoneConnectionState { ToolsMissing, NotFound, NotTrusted, NoUsbDriver, Ready }
-
 public sealed record IPhoneConnection(IPhoneConnectionState State, string? Udid, string? DeviceName,
                                       string? AfcClientPath, string Message)
 {

@@ -4,8 +4,6 @@ using SELVEZO.iPhoneTransfer.Persistence;
 
 namespace SELVEZO.iPhoneTransfer.App.Services;
 
-public enum MusicTrackState { Pending, Ready, Copied, Skipped, Failed }
-
 public sealed class MusicTrackEntry
 {
     public Guid Id { get; set; } = Guid.NewGuid();

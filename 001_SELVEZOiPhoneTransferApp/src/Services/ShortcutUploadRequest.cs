@@ -2,11 +2,11 @@ namespace SELVEZO.iPhoneTransfer.App.Services;
 
 public static class ShortcutUploadRequest
 {
-    public static string ResolveFileName(string? formFileName, string? headerName, string? queryName, string? contentType)
+    public static string ResolveFileName(string? formFileName, string? headerFileName, string? queryFileName, string? contentType)
     {
         // Form file name wins over the header, and the header over the query string; blank values
         // are skipped.
-        string raw = FirstNonEmpty(formFileName, headerName, queryName);
+        string raw = FirstNonEmpty(formFileName, headerFileName, queryFileName);
         if (!string.IsNullOrWhiteSpace(raw)) return WirelessTransferSecurity.SanitizeFileName(raw);
         // Without a usable name, a timestamp to the millisecond plus an extension from the content
         // type keeps names apart.

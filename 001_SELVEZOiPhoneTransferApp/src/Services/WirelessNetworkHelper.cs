@@ -64,7 +64,7 @@ public static class WirelessNetworkHelper
         IPAddress address,
         int port,
         string token,
-        bool skipExisting)
+        bool skipExisting = false)
         => $"http://{address}:{port}/api/shortcut-upload?token={Uri.EscapeDataString(token)}&skip={(skipExisting ? 1 : 0)}";
 
     public static string BuildShortcutGuideUrl(IPAddress address, int port, string token)

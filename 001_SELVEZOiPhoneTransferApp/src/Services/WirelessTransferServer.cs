@@ -6,7 +6,6 @@ using Microsoft.AspNetCore.Http.Features;
 using Microsoft.AspNetCore.Server.Kestrel.Core;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
-using SELVEZO.iPhoneTransfer.Models;
 
 namespace SELVEZO.iPhoneTransfer.App.Services;
 
@@ -407,10 +406,10 @@ public sealed class WirelessTransferServer : IDisposable
                 captureTime,
                 session.Options.DestinationDirectory,
                 settings: session.Options.Settings,
-                uploadProgress: progress,
-                receiveCancellationToken: receiveToken,
+                progress: progress,
+                ct: receiveToken,
                 skipExisting: skipExisting,
-                hardCancellationToken: session.Stopping.Token);
+                commitToken: session.Stopping.Token);
 
             UploadCompleted?.Invoke(this, new WirelessUploadCompletedEventArgs(fileName, result));
             return new UploadOutcome(fileName, result, StatusCodes.Status200OK, null);
