@@ -254,10 +254,10 @@ public sealed class WirelessTransferServer : IDisposable
         // This is the only route that does not check the token.
         app.MapGet("/health", () => Results.Ok(new { ok = true }));
 
-        app.MapPost("/api/upload", async (HttpContext context) =>
+        app.MapPost("/api/upload", async Task<IResult> (HttpContext context) =>
             await HandleUploadAsync(context, session));
 
-        app.MapPost("/api/shortcut-upload", async (HttpContext context) =>
+        app.MapPost("/api/shortcut-upload", async Task<IResult> (HttpContext context) =>
             await HandleShortcutUploadAsync(context, session));
 
         return app;
