@@ -31,7 +31,9 @@ public sealed class MediaInventoryCache(string? root)
 
     public Task ClearAsync(string deviceId)
     {
-        File.Delete(DeviceCacheFile.PathFor(_root, deviceId));
+        // File.Delete throws when the folder itself is missing, as before the first save.
+        var path = DeviceCacheFile.PathFor(_root, deviceId);
+        if (File.Exists(path)) File.Delete(path);
         return Task.CompletedTask;
     }
 }

@@ -175,7 +175,8 @@ public class DevicePhotoTests
     [Fact]
     public async Task InventoryCacheAndPlainFileState()
     {
-        var cache = new MediaInventoryCache(TestEnvironment.NewFolder());
+        var cache = new MediaInventoryCache(Path.Combine(TestEnvironment.NewFolder(), "not yet made"));
+        await cache.ClearAsync("dev");
         Assert.Empty(await cache.LoadAsync("dev", default));
         MediaItem[] items = [Item("IMG_1.HEIC", MediaKind.LivePhoto) with { Duration = TimeSpan.FromSeconds(3), CompanionName = "IMG_1.MOV" }];
         await cache.SaveAsync("dev", items, default);
