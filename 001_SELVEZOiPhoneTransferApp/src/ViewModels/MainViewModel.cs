@@ -22,7 +22,7 @@ public sealed class MainViewModel : ObservableObject
     private readonly SynchronizationContext? _ui = SynchronizationContext.Current;
     private readonly object _gate = new();
     private readonly List<(TransferJob[] Jobs, string Folder)> _imports = new();
-    private List<MediaItem> _all = new();
+    private ProgressiveMediaInventory _all = new();
     private ConnectedDevice? _selectedDevice;
     private string _sortMode = "newest";
     private string _status = "Cắm iPhone rồi bấm Làm mới.";
@@ -131,7 +131,8 @@ public sealed class MainViewModel : ObservableObject
                 : await _source.GetMediaAsync(device.DeviceId, ct);
             Ui(() =>
             {
-                _all = items.ToList();
+                _all = new();
+                foreach (var item in items) _all.Upsert(item);
                 RefreshMedia();
                 Status = $"Đã tìm thấy {items.Count:N0} mục.";
             });
@@ -155,16 +156,8 @@ public sealed class MainViewModel : ObservableObject
     /// <summary>A complete batch replaces the list; others add or update items by StableId.</summary>
     private void Apply(MediaScanBatch batch)
     {
-        if (batch.IsComplete) _all = batch.Items.ToList();
-        else
-        {
-            var index = _all.Select((x, i) => (x.StableId, i)).ToDictionary(x => x.StableId, x => x.i);
-            foreach (var item in batch.Items)
-            {
-                if (index.TryGetValue(item.StableId, out var at)) _all[at] = item;
-                else { index[item.StableId] = _all.Count; _all.Add(item); }
-            }
-        }
+        if (batch.IsComplete) _all = new();
+        foreach (var item in batch.Items) _all.Upsert(item);
         RefreshMedia();
         Status = batch.Status;
     }
@@ -172,7 +165,7 @@ public sealed class MainViewModel : ObservableObject
     private void RefreshMedia()
     {
         Media.Clear();
-        foreach (var item in MediaOrdering.Sort(_all, SortMode)) Media.Add(item);
+        foreach (var item in MediaOrdering.Sort(_all.Snapshot(), SortMode)) Media.Add(item);
     }
 
     /// <summary>How many of the items must still be downloaded from iCloud; asked before importing.</summary>
