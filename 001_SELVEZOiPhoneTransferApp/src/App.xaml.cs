@@ -64,6 +64,8 @@ public partial class App : Application
             // Passed as a delegate so each conversion reads the current setting rather than the
             // value at startup.
             converter.KeepLocation = () => vm.Settings.PreserveGpsMetadata;
+            converter.JpegQuality = () => vm.Settings.JpegQuality;
+            converter.PreferHardwareEncoding = () => vm.Settings.PreferHardwareEncoding;
 
             var window = new MainWindow(
                 vm,

@@ -48,6 +48,8 @@ public partial class MainWindow : Window
         _wireless.UploadFailed += (_, e) => Log($"Lỗi {e.FileName}: {e.Error}");
         _inbox.UploadCompleted += (_, e) => Log($"Inbox: {e.OriginalName} → {Path.GetFileName(e.Result.OutputPath)}{(e.Result.Skipped ? " (đã có, bỏ qua)" : "")}");
         _inbox.UploadFailed += (_, e) => Log($"Inbox lỗi {e.FileName}: {e.Error}");
+        _wireless.UploadProgress += ShowUploadProgress;
+        _inbox.UploadProgress += ShowUploadProgress;
         Loaded += async (_, _) =>
         {
             await _vm.LoadSettingsAsync();
@@ -111,7 +113,7 @@ public partial class MainWindow : Window
 
     private async void Paste_Click(object sender, RoutedEventArgs e)
     {
-        if (PickFolder("Dán các mục đã sao chép vào thư mục") is { } folder) await _vm.PasteAsync(folder, CloudHydrationDecision.DownloadAndContinue);
+        if (PickFolder("Dán các mục đã sao chép vào thư mục") is { } folder) await _vm.PasteAsync(folder, AskAboutICloud(_vm.CopiedItems));
     }
 
     private void Window_PreviewKeyDown(object sender, KeyEventArgs e)
@@ -203,6 +205,9 @@ public partial class MainWindow : Window
 
     /// <summary>Server and inbox events come on other threads.</summary>
     private void Log(string line) => Dispatcher.BeginInvoke(() => WirelessLog.Items.Insert(0, $"{DateTime.Now:HH:mm:ss}  {line}"));
+
+    private void ShowUploadProgress(object? sender, WirelessUploadProgressEventArgs e)
+        => Dispatcher.BeginInvoke(() => UploadProgressText.Text = $"Đang nhận {e.FileName}: {e.Progress:P0}");
 
     private static void OpenUrl(string? url)
     {

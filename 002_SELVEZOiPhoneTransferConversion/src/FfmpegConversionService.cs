@@ -18,7 +18,20 @@ public sealed class FfmpegConversionService(FfmpegLocator locator) : IConversion
     /// </summary>
     public Func<bool> KeepLocation { get; set; } = () => false;
 
+    /// <summary>
+    /// Read at each conversion of a request; the quality of its JPEG photos.
+    /// </summary>
+    public Func<int> JpegQuality { get; set; } = () => new AppSettings().JpegQuality;
+
+    /// <summary>
+    /// Read at each conversion of a request; true tries the video card's encoder first.
+    /// </summary>
+    public Func<bool> PreferHardwareEncoding { get; set; } = () => new AppSettings().PreferHardwareEncoding;
+
     public bool IsAvailable => _ffmpeg is not null;
+
+    public Task ConvertAsync(ConversionRequest request, CancellationToken ct) =>
+        ConvertAsync(request.SourcePath, request.DestinationPath, request.Profile, JpegQuality(), PreferHardwareEncoding(), request.Progress, ct);
 
     public async Task ConvertAsync(string sourcePath, string destinationPath, ConversionProfile profile, int jpegQuality, bool preferHardware, IProgress<double>? progress, CancellationToken ct)
     {

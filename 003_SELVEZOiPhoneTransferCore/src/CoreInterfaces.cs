@@ -61,13 +61,9 @@ public interface IConversionService
     Task ConvertAsync(string sourcePath, string destinationPath, ConversionProfile profile, int jpegQuality, bool preferHardware, IProgress<double>? progress, CancellationToken ct);
 
     /// <summary>
-    /// Uses the quality and hardware values of default settings.
+    /// Uses the converter's current JPEG quality and hardware encoding settings.
     /// </summary>
-    Task ConvertAsync(ConversionRequest request, CancellationToken ct)
-    {
-        var defaults = new AppSettings();
-        return ConvertAsync(request.SourcePath, request.DestinationPath, request.Profile, defaults.JpegQuality, defaults.PreferHardwareEncoding, request.Progress, ct);
-    }
+    Task ConvertAsync(ConversionRequest request, CancellationToken ct);
 }
 
 /// <summary>Lịch sử tải.</summary>

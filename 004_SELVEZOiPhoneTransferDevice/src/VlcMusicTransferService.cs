@@ -79,13 +79,15 @@ public sealed class VlcMusicTransferService(IAppDocumentsClient client)
             if (isRename)
             {
                 // The same name and size is taken for the same song; another file of that name is
-                // kept beside it as "name (2).ext", the first free number.
+                // kept beside it as "name (2).ext", the first free number, unless a numbered copy of
+                // that size is already there.
                 if (onPhone == size) { already.Add(item.LocalPath); continue; }
                 var stem = Path.GetFileNameWithoutExtension(name);
                 var ext = Path.GetExtension(name);
                 var n = 2;
-                while (existing.ContainsKey($"{stem} ({n}){ext}")) n++;
+                while (existing.TryGetValue($"{stem} ({n}){ext}", out var numbered) && numbered != size) n++;
                 name = $"{stem} ({n}){ext}";
+                if (existing.ContainsKey(name)) { already.Add(item.LocalPath); continue; }
             }
             var temp = $"{folder}/.selvezo-{Guid.NewGuid():N}.partial";
             DocumentsCommandResult step;

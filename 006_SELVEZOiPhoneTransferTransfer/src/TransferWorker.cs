@@ -45,9 +45,10 @@ public sealed class TransferWorker
             {
                 var status = "Đã bỏ qua file trùng";
                 // Even when the photo is skipped, its Live Photo video is still exported if this
-                // session already wrote the photo and it still exists, so a rerun can fill in a
-                // missing video.
-                if (HasCompanion(r.Item) && _ownerOutputs.TryGetValue(r.Item.StableId, out var existingPhoto) && File.Exists(existingPhoto))
+                // session already wrote the photo into this folder and it still exists, so a rerun
+                // can fill in a missing video.
+                if (HasCompanion(r.Item) && _ownerOutputs.TryGetValue(r.Item.StableId, out var existingPhoto) && File.Exists(existingPhoto)
+                    && SameFolderAndExtension(existingPhoto, Path.Combine(r.DestinationDirectory, outputName)))
                 {
                     try { if (await ExportLivePhotoCompanionAsync(job, r, resolver, conflict, ct)) status += " • đã bổ sung video Live Photo"; }
                     catch (Exception ex) when (ex is not OperationCanceledException)

@@ -15,6 +15,7 @@ public sealed class MainViewModelTests : IDisposable
     private readonly string _photos;
     private readonly HybridIPhoneMediaSource _source;
     private readonly TransferService _transfer;
+    private readonly FfmpegConversionService _converter = new(new FfmpegLocator());
     private readonly string _settingsFile = Path.Combine(TestEnvironment.NewFolder(), "settings.json");
     private readonly string _out = TestEnvironment.NewFolder("out");
 
@@ -23,7 +24,7 @@ public sealed class MainViewModelTests : IDisposable
         (_icloud, _photos) = TestMedia.ICloud(_placeholders);
         var afc = new AfcIPhoneMediaSource(new AfcIndexCache(TestEnvironment.NewFolder()));
         _source = new HybridIPhoneMediaSource(afc, afc, _icloud);
-        _transfer = new TransferService(new TransferWorker(_source, new FfmpegConversionService(new FfmpegLocator()), new SqliteImportHistoryRepository()));
+        _transfer = new TransferService(new TransferWorker(_source, _converter, new SqliteImportHistoryRepository()));
     }
 
     public void Dispose() => _transfer.Dispose();
@@ -34,6 +35,9 @@ public sealed class MainViewModelTests : IDisposable
         SynchronizationContext.SetSynchronizationContext(null);
         var vm = new MainViewModel(source ?? _source, new SqliteImportHistoryRepository(), new JsonSettingsStore(_settingsFile), _transfer, new TransferClipboard());
         await vm.LoadSettingsAsync();
+        _converter.KeepLocation = () => vm.Settings.PreserveGpsMetadata;
+        _converter.JpegQuality = () => vm.Settings.JpegQuality;
+        _converter.PreferHardwareEncoding = () => vm.Settings.PreferHardwareEncoding;
         vm.SelectedDevice = new ConnectedDevice("afc:" + Guid.NewGuid().ToString("N"), "Test iPhone", "USB", TrustState.Trusted);
         await vm.SetDestinationAsync(_out);
         return vm;
@@ -62,6 +66,13 @@ public sealed class MainViewModelTests : IDisposable
         Assert.Equal("h264,aac", TestMedia.Codecs(Path.Combine(_out, "IMG_0201.mp4")));
         Assert.Equal(2, (await new SqliteImportHistoryRepository().GetForDeviceAsync(vm.SelectedDevice!.DeviceId)).Count);
         Assert.Equal(2, vm.Jobs.Count);
+
+        // The photo again at the quality chosen in settings.
+        vm.Settings.JpegQuality = 60;
+        vm.Settings.SkipPreviouslyImported = false;
+        await vm.SetDestinationAsync(Path.Combine(_out, "q60"));
+        await Finish(await vm.ImportAsync(items.Where(i => i.Kind == MediaKind.Photo), CloudHydrationDecision.DownloadAndContinue));
+        Assert.True(new FileInfo(Path.Combine(_out, "q60", "IMG_0200.jpg")).Length < new FileInfo(Path.Combine(_out, "IMG_0200.jpg")).Length);
     }
 
     [Fact]
@@ -156,8 +167,13 @@ public sealed class MainViewModelTests : IDisposable
         var again = new MainViewModel(_source, new SqliteImportHistoryRepository(), new JsonSettingsStore(_settingsFile), _transfer, new TransferClipboard());
         await again.LoadSettingsAsync();
         Assert.Equal((70, Path.Combine(_out, "chosen")), (again.Settings.JpegQuality, again.Destination));
+        // With the setting off, a chosen folder is used for this run only.
         again.Settings.RememberLastDestination = false;
-        Assert.Equal(again.Settings.DefaultDestination, again.Destination);
+        await again.SetDestinationAsync(Path.Combine(_out, "once"));
+        Assert.Equal(Path.Combine(_out, "once"), again.Destination);
+        var next = new MainViewModel(_source, new SqliteImportHistoryRepository(), new JsonSettingsStore(_settingsFile), _transfer, new TransferClipboard());
+        await next.LoadSettingsAsync();
+        Assert.Equal((next.Settings.DefaultDestination, Path.Combine(_out, "chosen")), (next.Destination, next.Settings.LastDestination));
     }
 
     /// <summary>Reports a partial batch, a replacing complete batch and a later partial one, each seen through Media.</summary>

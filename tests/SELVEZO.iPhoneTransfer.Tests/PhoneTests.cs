@@ -107,6 +107,8 @@ public class PhoneTests
         Assert.Equal([items[1].LocalPath, items[2].LocalPath], result.CopiedLocalPaths);
         Assert.Equal([1, 2, 3], reported);
         Assert.Equal("bbbb", File.ReadAllText(Path.Combine(mix, "b (2).mp3")));
+        var again = await Transfer().UploadAsync(StandInPhone.Udid, "Mix", items, null, default);
+        Assert.Equal((0, 3), (again.Copied, again.AlreadyOnPhone));
 
         using var cts = new CancellationTokenSource();
         var cancelled = await Transfer(new CancelDuringPut(VlcClient(), cts)).UploadAsync(StandInPhone.Udid, "Mix", [new VlcUploadItem(Local("d.mp3", "d"), "d.mp3")], null, cts.Token);

@@ -95,10 +95,17 @@ public class TransferTests
     public async Task LivePhotoExportsItsVideoBesideThePhotoAndAFailedVideoOnlyWarns()
     {
         var movie = TestMedia.Video(_in, "IMG_0002.MOV");
-        var job = await Run(FolderSource.Item(TestMedia.Jpeg(_in, "IMG_0002.JPG"), MediaKind.LivePhoto, movie), ConversionProfile.Jpeg);
+        var live = FolderSource.Item(TestMedia.Jpeg(_in, "IMG_0002.JPG"), MediaKind.LivePhoto, movie);
+        var job = await Run(live, ConversionProfile.Jpeg);
         Assert.Equal("Hoàn tất", job.Status);
         Assert.Equal("mjpeg", TestMedia.Codecs(Path.Combine(_out, "IMG_0002.jpg")));
         Assert.Equal("h264,aac", TestMedia.Codecs(Path.Combine(_out, "IMG_0002.mp4")));
+
+        // Skipped in another folder beside an unrelated photo of that name: no video is added there.
+        var other = TestEnvironment.NewFolder("other");
+        File.WriteAllText(Path.Combine(other, "IMG_0002.jpg"), "unrelated");
+        await _worker.ExecuteAsync(new TransferJob(Guid.NewGuid(), new TransferRequest(_device, live, other, ConversionProfile.Jpeg, ConflictPolicy.Skip)), default);
+        Assert.Equal(["IMG_0002.jpg"], Directory.GetFiles(other).Select(Path.GetFileName));
 
         _source.Copy = (item, stream, ct) => item.Kind == MediaKind.Video ? throw new IOException("gone") : File.OpenRead(item.SourceObjectId!).CopyToAsync(stream, ct);
         var photo = TestMedia.Jpeg(_in, "IMG_0003.JPG");

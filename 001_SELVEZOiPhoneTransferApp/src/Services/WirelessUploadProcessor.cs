@@ -42,7 +42,8 @@ public sealed class WirelessUploadProcessor
         Directory.CreateDirectory(destinationDirectory);
         Directory.CreateDirectory(StoragePaths.Temp);
 
-        var profile = WirelessTransferSecurity.IsPhoto(originalName) ? settings.PhotoProfile : settings.VideoProfile;
+        var profile = settings.ExportMode == "original" ? ConversionProfile.KeepOriginal
+            : WirelessTransferSecurity.IsPhoto(originalName) ? settings.PhotoProfile : settings.VideoProfile;
         string outputName = GetOutputName(originalName, profile);
         string desired = Path.Combine(destinationDirectory, outputName);
 

@@ -27,6 +27,7 @@ public sealed class MainViewModel : ObservableObject
     private string _sortMode = "newest";
     private string _status = "Cắm iPhone rồi bấm Làm mới.";
     private string _diagnostic = "";
+    private string? _chosenDestination;
     private bool _isScanning;
 
     public MainViewModel(IDeviceMediaSource source, IImportHistoryRepository history, ISettingsStore settingsStore, ITransferService transfer, TransferClipboard clipboard)
@@ -57,8 +58,8 @@ public sealed class MainViewModel : ObservableObject
         set { if (Set(ref _selectedDevice, value)) Raise(nameof(DeviceMessage)); }
     }
 
-    /// <summary>What the user must do on the phone before it can be read; empty when trusted.</summary>
-    public string DeviceMessage => SelectedDevice is { TrustState: not TrustState.Trusted } d
+    /// <summary>What the user must do on the phone before it can be read; empty when trusted or unknown.</summary>
+    public string DeviceMessage => SelectedDevice is { TrustState: not (TrustState.Trusted or TrustState.Unknown) } d
         ? AfcIPhoneMediaSource.AccessMessage(d.TrustState, d.DisplayName, d.Model)
         : "";
 
@@ -73,7 +74,8 @@ public sealed class MainViewModel : ObservableObject
     public string Diagnostic { get => _diagnostic; set => Set(ref _diagnostic, value); }
     public bool IsScanning { get => _isScanning; private set => Set(ref _isScanning, value); }
 
-    public string Destination => Settings.RememberLastDestination ? Settings.LastDestination : Settings.DefaultDestination;
+    /// <summary>The folder chosen in this run, else the remembered or the default one.</summary>
+    public string Destination => _chosenDestination ?? (Settings.RememberLastDestination ? Settings.LastDestination : Settings.DefaultDestination);
 
     public async Task LoadSettingsAsync()
     {
@@ -90,7 +92,8 @@ public sealed class MainViewModel : ObservableObject
 
     public Task SetDestinationAsync(string folder)
     {
-        Settings.LastDestination = folder;
+        _chosenDestination = folder;
+        if (Settings.RememberLastDestination) Settings.LastDestination = folder;
         return SaveSettingsAsync();
     }
 
@@ -183,6 +186,8 @@ public sealed class MainViewModel : ObservableObject
         _clipboard.Copy(device.DeviceId, items);
         Status = $"Đã sao chép {_clipboard.Items.Count:N0} mục. Dán (Ctrl+V) để xuất vào thư mục khác.";
     }
+
+    public IReadOnlyList<MediaItem> CopiedItems => _clipboard.Items;
 
     /// <summary>Imports the copied items, from the device they were copied on, into folder.</summary>
     public Task<IReadOnlyList<TransferJob>> PasteAsync(string folder, CloudHydrationDecision decision)
