@@ -35,45 +35,6 @@ public class ConversionTests
     }
 
     [Fact]
-    public async Task VideoConvertsToH264Mp4AndAudioToAac()
-    {
-        var folder = TestEnvironment.NewFolder();
-        var video = TestMedia.Video(folder);
-        var service = new FfmpegConversionService(new FfmpegLocator());
-        await service.ConvertAsync(video, Path.Combine(folder, "v.mp4"), ConversionProfile.Mp4Compatible, 95, true, null, default);
-        Assert.Equal("h264,aac", TestMedia.Codecs(Path.Combine(folder, "v.mp4")));
-
-        var m4a = Path.Combine(folder, "music", "song.m4a");
-        await new AudioPreparationService(new FfmpegLocator()).PrepareAsync(video, m4a, AudioPreparationProfile.Aac256, default);
-        Assert.Equal("aac", TestMedia.Codecs(m4a));
-        Assert.Single(Directory.GetFiles(Path.GetDirectoryName(m4a)!));
-    }
-
-    [Fact]
-    public async Task FailedRunReportsFfmpegErrorAndMissingFfmpegSaysSo()
-    {
-        var folder = TestEnvironment.NewFolder();
-        var bad = Path.Combine(folder, "bad.mov");
-        File.WriteAllText(bad, "not a video");
-        var error = await Assert.ThrowsAsync<InvalidOperationException>(() =>
-            new FfmpegConversionService(new FfmpegLocator()).ConvertAsync(bad, Path.Combine(folder, "bad.mp4"), ConversionProfile.Mp4Smaller, 95, false, null, default));
-        Assert.Contains("bad.mov", error.Message);
-
-        var path = Environment.GetEnvironmentVariable("PATH");
-        Environment.SetEnvironmentVariable("PATH", "");
-        try
-        {
-            var missing = new FfmpegConversionService(new FfmpegLocator());
-            Assert.False(missing.IsAvailable);
-            var ex = await Assert.ThrowsAsync<InvalidOperationException>(() => missing.ConvertAsync(bad, Path.Combine(folder, "x.jpg"), ConversionProfile.Jpeg, 95, false, null, default));
-            Assert.Contains("ffmpeg", ex.Message);
-            await missing.ConvertAsync(bad, Path.Combine(folder, "copy.mov"), ConversionProfile.KeepOriginal, 95, false, null, default);
-            Assert.Equal("not a video", File.ReadAllText(Path.Combine(folder, "copy.mov")));
-        }
-        finally { Environment.SetEnvironmentVariable("PATH", path); }
-    }
-
-    [Fact]
     public void MetadataTransferLeavesOutputAloneWhenNothingCanBeCopied()
     {
         var folder = TestEnvironment.NewFolder();

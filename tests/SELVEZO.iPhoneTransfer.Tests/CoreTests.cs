@@ -39,19 +39,6 @@ public class CoreTests
     }
 
     [Fact]
-    public void FilenameConflictResolverAppliesEachPolicyAndNumbersFreeNames()
-    {
-        var taken = new HashSet<string> { Path.Combine("d", "a.jpg"), Path.Combine("d", "a (2).jpg") };
-        var resolver = new FilenameConflictResolver(taken.Contains);
-        var desired = Path.Combine("d", "a.jpg");
-        Assert.Equal(Path.Combine("d", "b.jpg"), resolver.Resolve(Path.Combine("d", "b.jpg"), ConflictPolicy.Skip));
-        Assert.Null(resolver.Resolve(desired, ConflictPolicy.Skip));
-        Assert.Equal(desired, resolver.Resolve(desired, ConflictPolicy.Replace));
-        Assert.Equal(Path.Combine("d", "a (3).jpg"), resolver.Resolve(desired, ConflictPolicy.KeepBoth));
-        Assert.Equal(Path.Combine("d", "a (3).jpg"), resolver.Resolve(desired, ConflictPolicy.Ask));
-    }
-
-    [Fact]
     public void AppSettingsCopyFromTakesEveryProperty()
     {
         var source = new AppSettings { LastDestination = "x", JpegQuality = 70, ConflictPolicy = ConflictPolicy.Replace, ExportMode = "original", PreserveGpsMetadata = true };

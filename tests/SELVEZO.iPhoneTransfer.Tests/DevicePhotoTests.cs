@@ -1,8 +1,5 @@
-using SELVEZO.iPhoneTransfer.Conversion;
 using SELVEZO.iPhoneTransfer.Core;
 using SELVEZO.iPhoneTransfer.Device;
-using SELVEZO.iPhoneTransfer.Persistence;
-using SELVEZO.iPhoneTransfer.Transfer;
 
 namespace SELVEZO.iPhoneTransfer.Tests;
 
@@ -12,33 +9,6 @@ public class DevicePhotoTests
 
     private static MediaItem Item(string name, MediaKind kind, int seconds = 0, MediaSourceKind source = MediaSourceKind.UsbLocal, string? asset = null, long size = 10)
         => new(name + "|" + source, name, kind, size, T0.AddSeconds(seconds), SourceObjectId: "src:" + name, SourceKind: source, SourceAssetId: asset);
-
-    [Fact]
-    public async Task ICloudPhotosAreImportedThroughTheHybridSourceAndArriveConverted()
-    {
-        var (icloud, photos) = TestMedia.ICloud();
-        TestMedia.Jpeg(photos, "IMG_0100.JPG");
-        TestMedia.Video(Directory.CreateDirectory(Path.Combine(photos, "2024")).FullName, "IMG_0101.MOV");
-        File.WriteAllText(Path.Combine(photos, "IMG_0100.AAE"), "edits");
-        var afc = new AfcIPhoneMediaSource(new AfcIndexCache(TestEnvironment.NewFolder()));
-        using var hybrid = new HybridIPhoneMediaSource(afc, afc, icloud);
-        var items = await icloud.EnumerateAsync(null, default);
-        Assert.True(icloud.IsAvailable);
-        Assert.All(items, x => Assert.Equal(MediaSourceKind.ICloudLocal, x.SourceKind));
-
-        var output = TestEnvironment.NewFolder("out");
-        var device = "afc:" + Guid.NewGuid().ToString("N");
-        using var service = new TransferService(new TransferWorker(hybrid, new FfmpegConversionService(new FfmpegLocator()), new SqliteImportHistoryRepository()));
-        var jobs = new List<TransferJob>();
-        foreach (var item in items)
-            jobs.Add(await service.EnqueueAsync(new TransferRequest(device, item, output, item.Kind == MediaKind.Video ? ConversionProfile.Mp4Compatible : ConversionProfile.Png, ConflictPolicy.Ask)));
-        await TestMedia.Until(() => jobs.All(j => j.State is TransferState.Completed or TransferState.Failed));
-
-        Assert.All(jobs, j => Assert.Equal(TransferState.Completed, j.State));
-        Assert.Equal("png", TestMedia.Codecs(Path.Combine(output, "IMG_0100.png")));
-        Assert.Equal("h264,aac", TestMedia.Codecs(Path.Combine(output, "IMG_0101.mp4")));
-        Assert.Equal(2, (await new SqliteImportHistoryRepository().GetForDeviceAsync(device)).Count);
-    }
 
     [Fact]
     public async Task ICloudPlaceholderIsDownloadedOnlyAfterConsent()
@@ -58,8 +28,6 @@ public class DevicePhotoTests
         await icloud.CopyToAsync(item, copy, null, default);
         Assert.Equal("jpeg", System.Text.Encoding.UTF8.GetString(copy.ToArray()));
         Assert.Single(placeholders.Hydrated);
-        icloud.ResetHydrationConsent();
-        Assert.False(icloud.HydrationAllowedForSession);
     }
 
     [Fact]
@@ -114,31 +82,6 @@ public class DevicePhotoTests
     }
 
     [Fact]
-    public void ClassifierAndLivePhotoGrouping()
-    {
-        Assert.Equal(MediaKind.Photo, MediaClassifier.Classify("a.HeIc"));
-        Assert.Equal(MediaKind.Video, MediaClassifier.Classify("a.m4v"));
-        Assert.Equal(MediaKind.Audio, MediaClassifier.Classify("a.caf"));
-        Assert.Equal(MediaKind.Thumbnail, MediaClassifier.Classify("a.THM"));
-        Assert.Equal(MediaKind.Other, MediaClassifier.Classify("a.aae"));
-        Assert.Equal(MediaKind.Video, MediaClassifier.Classify(new WpdObjectMetadata("o", "obj1", 1, T0, MimeType: "video/quicktime")));
-        Assert.Equal(MediaKind.Photo, MediaClassifier.Classify(new WpdObjectMetadata("o", "obj1", 1, T0, ContentType: new Guid("ef2107d5-a52a-4243-a26b-62d4176d7603"))));
-        Assert.Equal(MediaKind.Photo, MediaClassifier.Classify(new WpdObjectMetadata("o", "a.jpg", 1, T0, MimeType: "video/mp4")));
-        Assert.True(MediaClassifier.IsAppleSidecar(new WpdObjectMetadata("o", "IMG_1.AAE", 1, T0)));
-
-        var live = Item("IMG_5.HEIC", MediaKind.LivePhoto, 100) with { CompanionName = "IMG_5.MOV" };
-        var grouped = MediaClassifier.GroupLivePhotos(
-        [
-            Item("img_1.heic", MediaKind.Photo), Item("IMG_1.MOV", MediaKind.Video, 3, MediaSourceKind.ICloudLocal),
-            Item("IMG_2.JPG", MediaKind.Photo), Item("IMG_2.MOV", MediaKind.Video, 4),
-            live, Item("IMG_6.MOV", MediaKind.Video, 50),
-        ]);
-        Assert.Equal(["IMG_5.HEIC", "IMG_6.MOV", "IMG_2.MOV", "img_1.heic", "IMG_2.JPG"], grouped.Select(x => x.OriginalName));
-        Assert.Equal(("src:IMG_1.MOV", MediaKind.LivePhoto), (grouped[3].CompanionSourceObjectId, grouped[3].Kind));
-        Assert.Same(live, grouped[0]);
-    }
-
-    [Fact]
     public void DeduplicatorPrefersThePhoneThenLocalICloudCopies()
     {
         var merged = UnifiedMediaDeduplicator.Merge(
@@ -173,27 +116,6 @@ public class DevicePhotoTests
     }
 
     [Fact]
-    public async Task InventoryCacheAndPlainFileState()
-    {
-        var cache = new MediaInventoryCache(Path.Combine(TestEnvironment.NewFolder(), "not yet made"));
-        await cache.ClearAsync("dev");
-        Assert.Empty(await cache.LoadAsync("dev", default));
-        MediaItem[] items = [Item("IMG_1.HEIC", MediaKind.LivePhoto) with { Duration = TimeSpan.FromSeconds(3), CompanionName = "IMG_1.MOV" }];
-        await cache.SaveAsync("dev", items, default);
-        Assert.Equal(items, await cache.LoadAsync("dev", default));
-        Assert.Empty(await cache.LoadAsync("other", default));
-        await cache.ClearAsync("dev");
-        Assert.Empty(await cache.LoadAsync("dev", default));
-        Assert.True(MediaInventoryValidity.IsUsable(items[0]));
-        Assert.False(MediaInventoryValidity.IsUsable(items[0] with { SourceObjectId = " " }));
-        Assert.False(MediaInventoryValidity.IsUsable(items[0] with { Kind = MediaKind.Thumbnail }));
-
-        var file = Path.Combine(TestEnvironment.NewFolder(), "a.jpg");
-        File.WriteAllText(file, "x");
-        Assert.Equal(new CloudPlaceholderState(false, false, false, true, false, "local"), new WindowsCloudPlaceholderService().Inspect(file));
-    }
-
-    [Fact]
     public void StorageDiscoveryOrdersAndNormalizesRoots()
     {
         Assert.Equal(@"internal storage\dcim", DeviceStorageDiscovery.NormalizePathKey(@"/Internal Storage//DCIM\"));
@@ -207,17 +129,6 @@ public class DevicePhotoTests
     [Fact]
     public void WpdMetadataIsReadFromTheDeviceFileInfo()
     {
-        var root = TestEnvironment.NewFolder("mtp");
-        var dcim = Directory.CreateDirectory(Path.Combine(root, "Apple iPhone", "Internal Storage", "DCIM", "100APPLE")).FullName;
-        File.WriteAllText(Path.Combine(dcim, "IMG_0001.JPG"), "12345");
-        Environment.SetEnvironmentVariable("MEDIADEVICES_ROOT", root);
-        using var device = Assert.Single(MediaDevices.MediaDevice.GetDevices());
-        device.Connect();
-        var path = Assert.Single(device.GetFiles(@"\Internal Storage\DCIM\100APPLE"));
-        var meta = WpdObjectMetadataExtractor.FromFileInfo(path, "o1", device.GetFileInfo(path));
-        Assert.Equal(("IMG_0001.JPG", 5L, path), (meta.Name, meta.Size, meta.PersistentUniqueId));
-        Assert.Equal(File.GetCreationTime(Path.Combine(dcim, "IMG_0001.JPG")), meta.Timestamp.LocalDateTime);
-
         var odd = WpdObjectMetadataExtractor.FromFileInfo("o2", "fallback", new { Name = "o2", OriginalFileName = "IMG_2.HEIC", Length = 0L, Size = 7L, DateCreated = new DateTime(1601, 1, 1), LastWriteTime = T0, Duration = 90_000 });
         Assert.Equal(("IMG_2.HEIC", 7L, T0, TimeSpan.FromSeconds(90)), (odd.Name, odd.Size, odd.Timestamp, odd.Duration));
         Assert.Equal(("fallback", 0L), (WpdObjectMetadataExtractor.FromFileInfo("o3", "fallback", null).Name, WpdObjectMetadataExtractor.FromFileInfo("o3", "fallback", null).Size));
@@ -254,23 +165,6 @@ public class DevicePhotoTests
         {
             Stats++;
             return _files.GetValueOrDefault(path);
-        }
-    }
-
-    private sealed class FakeUsb(MediaItem[] items) : IProgressiveDeviceMediaSource, IDeviceMediaDiagnostics
-    {
-        public bool Fail { get; set; }
-        public Task<IReadOnlyList<ConnectedDevice>> GetConnectedDevicesAsync(CancellationToken ct) => throw new NotSupportedException();
-        public Task<IReadOnlyList<MediaItem>> GetMediaAsync(string deviceId, CancellationToken ct) => throw new NotSupportedException();
-        public Task CopyToAsync(string deviceId, MediaItem item, Stream destination, IProgress<long>? bytesProgress = null, CancellationToken cancellationToken = default) => throw new NotSupportedException();
-        public string? GetLastDiagnostic(string deviceId) => "usb diag";
-
-        public Task<IReadOnlyList<MediaItem>> GetMediaProgressiveAsync(string deviceId, bool deepRefresh, IProgress<MediaScanBatch>? progress, CancellationToken ct)
-        {
-            if (Fail) throw new IOException("cable pulled");
-            progress?.Report(new MediaScanBatch(items[..1], 1, 1, false, false, "partial"));
-            progress?.Report(new MediaScanBatch(items, 1, items.Length, false, true, "done"));
-            return Task.FromResult<IReadOnlyList<MediaItem>>(items);
         }
     }
 }

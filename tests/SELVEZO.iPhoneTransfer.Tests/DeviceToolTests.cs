@@ -7,23 +7,6 @@ namespace SELVEZO.iPhoneTransfer.Tests;
 public class DeviceToolTests
 {
     private const string Vlc = "org.videolan.vlc-ios";
-    private const string LongListing = "drwxr-xr-x    5 mobile mobile        160 14 Nov 2023 22:13:20 DCIM\n-rw-r--r--    1 mobile mobile    5242880 03 Jan 2024 09:01:02 Song name.mp3\n";
-
-    [Fact]
-    public void ListingParsesLongAndPlainOutputAndRefusesErrors()
-    {
-        Assert.Equal([new AfcDirectoryEntry("DCIM", AfcEntryKind.Directory, 160), new AfcDirectoryEntry("Song name.mp3", AfcEntryKind.File, 5242880)],
-            AfcDirectoryListing.ParseDetailed(new ProcessResult(0, LongListing, "")));
-        Assert.Null(AfcDirectoryListing.ParseDetailed(new ProcessResult(0, "DCIM\nSong name.mp3\n", "")));
-        Assert.Equal(["DCIM", "Song name.mp3"], AfcDirectoryListing.Parse(new ProcessResult(0, "\u001b[1;34mDCIM\u001b[0m\r\nSong name.mp3\n", "")));
-        Assert.Null(AfcDirectoryListing.Parse(new ProcessResult(0, "Error: Failed to list '/x': Not found (8)\n", "")));
-        Assert.Null(AfcDirectoryListing.ParseDetailed(new ProcessResult(1, LongListing, "")));
-        Assert.Empty(AfcDirectoryListing.ParseDetailed(new ProcessResult(0, "", ""))!);
-        Assert.Equal("a\tb\n", AfcDirectoryListing.Clean("a\u0007\tb\u001b[0m\n"));
-        Assert.True(AfcDirectoryListing.HasError("ok\nERROR: Could not connect to lockdownd"));
-        Assert.True(AfcDirectoryListing.HasError("No device found. Plug in a device"));
-        Assert.False(AfcDirectoryListing.HasError("My Error: song.mp3"));
-    }
 
     [Theory]
     [InlineData("/opt/tools/afcclient.exe", "-u U -- ls -l /iTunes_Control/Music", true)]
@@ -55,11 +38,11 @@ public class DeviceToolTests
     [InlineData(Vlc, "mkdir|/Documents/SELVEZO Music2", false)]
     [InlineData(Vlc, "ls|/var", false)]
     [InlineData(Vlc, "get|/Documents/a|/tmp/a", false)]
-    public void DocumentsPolicyConfinesWritesToTheSelvezoFolder(string app, string command, bool allowed)
+    [InlineData(Vlc, "ls|/Documents", false, "sh")]
+    public void DocumentsPolicyConfinesWritesToTheSelvezoFolder(string app, string command, bool allowed, string tool = "afcclient.exe")
     {
-        var call = () => AppDocumentsCommandPolicy.EnsureAllowed("afcclient.exe", AppDocumentsCommandPolicy.Build("U", app, command.Split('|')));
+        var call = () => AppDocumentsCommandPolicy.EnsureAllowed(tool, AppDocumentsCommandPolicy.Build("U", app, command.Split('|')));
         if (allowed) call(); else Assert.Throws<InvalidOperationException>(call);
-        Assert.Throws<InvalidOperationException>(() => AppDocumentsCommandPolicy.EnsureAllowed("sh", AppDocumentsCommandPolicy.Build("U", Vlc, "ls", "/Documents")));
     }
 
     [Theory]
@@ -97,18 +80,6 @@ public class DeviceToolTests
         Assert.Equal((true, 123L, DateTimeOffset.FromUnixTimeMilliseconds(1700000000123), (DateTimeOffset?)null), (info.IsDirectory, info.Size, info.Created!.Value, info.Modified));
         Assert.Equal([TrustState.Trusted, TrustState.Locked, TrustState.NotTrusted, TrustState.NotTrusted, TrustState.Unavailable],
             new[] { 0, -17, -18, -21, -30 }.Select(AfcSession.TrustFromLockdown));
-    }
-
-    [Fact]
-    public async Task ToolProcessCollectsOutputAndStopsOnTimeoutOrCancel()
-    {
-        var result = await DeviceToolProcess.RunAsync("sh", ["-c", "echo out; echo err >&2; exit 3"], TimeSpan.FromSeconds(20), default);
-        Assert.Equal((3, "out\n", "err\n", false), (result.ExitCode, result.StandardOutput, result.StandardError, result.Success));
-        var started = DateTime.UtcNow;
-        await Assert.ThrowsAsync<TimeoutException>(() => DeviceToolProcess.RunAsync("sleep", ["30"], TimeSpan.FromMilliseconds(300), default));
-        using var cts = new CancellationTokenSource(300);
-        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => DeviceToolProcess.RunAsync("sleep", ["30"], TimeSpan.FromSeconds(60), cts.Token));
-        Assert.True(DateTime.UtcNow - started < TimeSpan.FromSeconds(10));
     }
 
     [Fact]

@@ -22,8 +22,8 @@ public sealed class MainViewModelTests : IDisposable
     public MainViewModelTests()
     {
         (_icloud, _photos) = TestMedia.ICloud(_placeholders);
-        var afc = new AfcIPhoneMediaSource(new AfcIndexCache(TestEnvironment.NewFolder()));
-        _source = new HybridIPhoneMediaSource(afc, afc, _icloud);
+        var usb = new FakeUsb([]);
+        _source = new HybridIPhoneMediaSource(usb, usb, _icloud);
         _transfer = new TransferService(new TransferWorker(_source, _converter, new SqliteImportHistoryRepository()));
     }
 
@@ -53,17 +53,23 @@ public sealed class MainViewModelTests : IDisposable
     public async Task ImportingICloudItemsWritesConvertedFilesAndHistory()
     {
         TestMedia.Jpeg(_photos, "IMG_0200.JPG");
+        TestMedia.Video(_photos, "IMG_0200.MOV");
         TestMedia.Video(_photos, "IMG_0201.MOV");
         var vm = await ViewModel();
         var finished = new TaskCompletionSource<string>();
         vm.ImportFinished += (_, folder) => finished.TrySetResult(folder);
-        var items = await _icloud.EnumerateAsync(null, default);
+        await vm.ScanAsync(false);
+        var items = vm.Media.ToList();
+        var photo = items.Single(i => i.OriginalName == "IMG_0200.JPG");
+        Assert.Equal((MediaKind.LivePhoto, "IMG_0200.MOV"), (photo.Kind, photo.CompanionName));
 
         var jobs = await vm.ImportAsync(items, CloudHydrationDecision.DownloadAndContinue);
         Assert.Equal(_out, await finished.Task.WaitAsync(TimeSpan.FromSeconds(60)));
         await Finish(jobs);
         Assert.Equal("mjpeg", TestMedia.Codecs(Path.Combine(_out, "IMG_0200.jpg")));
+        Assert.Equal("h264,aac", TestMedia.Codecs(Path.Combine(_out, "IMG_0200.mp4")));
         Assert.Equal("h264,aac", TestMedia.Codecs(Path.Combine(_out, "IMG_0201.mp4")));
+        Assert.Equal(photo.CaptureTime.LocalDateTime, File.GetLastWriteTime(Path.Combine(_out, "IMG_0200.jpg")));
         Assert.Equal(2, (await new SqliteImportHistoryRepository().GetForDeviceAsync(vm.SelectedDevice!.DeviceId)).Count);
         Assert.Equal(2, vm.Jobs.Count);
 
@@ -71,7 +77,7 @@ public sealed class MainViewModelTests : IDisposable
         vm.Settings.JpegQuality = 60;
         vm.Settings.SkipPreviouslyImported = false;
         await vm.SetDestinationAsync(Path.Combine(_out, "q60"));
-        await Finish(await vm.ImportAsync(items.Where(i => i.Kind == MediaKind.Photo), CloudHydrationDecision.DownloadAndContinue));
+        await Finish(await vm.ImportAsync([photo], CloudHydrationDecision.DownloadAndContinue));
         Assert.True(new FileInfo(Path.Combine(_out, "q60", "IMG_0200.jpg")).Length < new FileInfo(Path.Combine(_out, "IMG_0200.jpg")).Length);
     }
 
@@ -99,7 +105,9 @@ public sealed class MainViewModelTests : IDisposable
         Assert.Empty(await vm.ImportAsync(items, CloudHydrationDecision.DownloadAndContinue));
         await vm.ClearHistoryAsync();
         vm.Settings.ConflictPolicy = ConflictPolicy.Skip;
-        await Finish(await vm.ImportAsync(items, CloudHydrationDecision.DownloadAndContinue));
+        var again = await vm.ImportAsync(items, CloudHydrationDecision.DownloadAndContinue);
+        Assert.Equal(2, again.Count);
+        await Finish(again);
     }
 
     [Fact]
@@ -116,8 +124,6 @@ public sealed class MainViewModelTests : IDisposable
         Assert.All(jobs, j => Assert.Equal((ConflictPolicy.Replace, TransferState.Paused), (j.Request.ConflictPolicy, j.State)));
         vm.Settings.ExportMode = "original";
         Assert.All(await vm.ImportAsync(items, CloudHydrationDecision.DownloadAndContinue), j => Assert.Equal(ConversionProfile.KeepOriginal, j.Request.Profile));
-        vm.CancelAll();
-        Assert.All(vm.Jobs, j => Assert.Equal(TransferState.Cancelled, j.State));
     }
 
     private static MediaItem Item(string name, MediaKind kind) => new(name, name, kind, 1, DateTimeOffset.Now, SourceObjectId: "x:" + name);

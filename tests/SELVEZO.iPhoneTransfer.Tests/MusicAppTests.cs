@@ -107,7 +107,8 @@ public class MusicAppTests
         var ok = guard.Evaluate([T(MusicTrackState.Ready), T(MusicTrackState.Ready)], true);
         Assert.Equal((true, 0, 2, 3072L), (ok.CanProceed, ok.DeleteCount, ok.AddCount, ok.BytesToAdd));
         Assert.Equal("Bài mới: +2   •   Dung lượng thêm: 3 KB   •   Bị xóa: 0", ok.Summary);
-        Assert.Equal((false, 1), (guard.Evaluate([T(MusicTrackState.Ready)], false).CanProceed, guard.Evaluate([T(MusicTrackState.Ready)], false).DeleteCount));
+        var replacing = guard.Evaluate([T(MusicTrackState.Ready)], false);
+        Assert.Equal((false, 1), (replacing.CanProceed, replacing.DeleteCount));
         Assert.False(guard.Evaluate([], true).CanProceed);
         var pending = guard.Evaluate([T(MusicTrackState.Ready), T(MusicTrackState.Preparing)], true);
         Assert.Equal((false, 1), (pending.CanProceed, pending.AddCount));

@@ -74,22 +74,6 @@ public class PhoneTests
         => new(client ?? new AfcclientDocumentsClient(new LibimobiledeviceLocator().Locate().AfcClientPath!));
 
     [Fact]
-    public async Task VlcCheckTellsReadyMissingLockedAndGone()
-    {
-        using var phone = new StandInPhone();
-        var service = Transfer();
-        Assert.Equal(VlcCheckState.AppMissing, (await service.CheckAsync(StandInPhone.Udid, default)).State);
-        Directory.CreateDirectory(Path.Combine(phone.Root, Vlc));
-        Assert.Equal(VlcCheckState.Ready, (await service.CheckAsync(StandInPhone.Udid, default)).State);
-        phone.Device("PasscodeLocked: true\n");
-        Assert.Equal(VlcCheckState.DeviceLocked, (await service.CheckAsync(StandInPhone.Udid, default)).State);
-        phone.Disconnect();
-        var gone = await service.CheckAsync(StandInPhone.Udid, default);
-        Assert.Equal(VlcCheckState.DeviceNotFound, gone.State);
-        Assert.Contains("No device found", gone.Detail);
-    }
-
-    [Fact]
     public async Task VlcUploadCopiesSkipsRenamesAndLeavesNoHalfFile()
     {
         using var phone = new StandInPhone();

@@ -135,6 +135,24 @@ internal sealed class FolderSource(string deviceId = "test-device") : IDeviceMed
     }
 }
 
+/// <summary>A USB source that reports a partial batch, then all its items; Fail makes the scan throw.</summary>
+internal sealed class FakeUsb(MediaItem[] items) : IProgressiveDeviceMediaSource, IDeviceMediaDiagnostics
+{
+    public bool Fail { get; set; }
+    public Task<IReadOnlyList<ConnectedDevice>> GetConnectedDevicesAsync(CancellationToken ct) => throw new NotSupportedException();
+    public Task<IReadOnlyList<MediaItem>> GetMediaAsync(string deviceId, CancellationToken ct) => throw new NotSupportedException();
+    public Task CopyToAsync(string deviceId, MediaItem item, Stream destination, IProgress<long>? bytesProgress = null, CancellationToken cancellationToken = default) => throw new NotSupportedException();
+    public string? GetLastDiagnostic(string deviceId) => "usb diag";
+
+    public Task<IReadOnlyList<MediaItem>> GetMediaProgressiveAsync(string deviceId, bool deepRefresh, IProgress<MediaScanBatch>? progress, CancellationToken ct)
+    {
+        if (Fail) throw new IOException("cable pulled");
+        progress?.Report(new MediaScanBatch(items[..Math.Min(1, items.Length)], 1, 1, false, false, "partial"));
+        progress?.Report(new MediaScanBatch(items, 1, items.Length, false, true, "done"));
+        return Task.FromResult<IReadOnlyList<MediaItem>>(items);
+    }
+}
+
 /// <summary>Reports on the caller's thread, unlike Progress&lt;T&gt;.</summary>
 internal sealed class InlineProgress<T>(Action<T> report) : IProgress<T>
 {

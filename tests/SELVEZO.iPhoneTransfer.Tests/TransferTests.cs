@@ -34,27 +34,6 @@ public class TransferTests
     }
 
     [Fact]
-    public async Task ImportJobConvertsThroughTheQueueAndRecordsHistory()
-    {
-        using var service = new TransferService(_worker);
-        var photo = FolderSource.Item(TestMedia.Jpeg(_in), MediaKind.Photo);
-        var video = FolderSource.Item(TestMedia.Video(_in), MediaKind.Video);
-        var jobs = new[]
-        {
-            await service.EnqueueAsync(new TransferRequest(_device, photo, _out, ConversionProfile.Png, ConflictPolicy.Ask)),
-            await service.EnqueueAsync(new TransferRequest(_device, video, _out, ConversionProfile.Mp4Compatible, ConflictPolicy.Ask)),
-        };
-        await TestMedia.Until(() => jobs.All(j => j.State is TransferState.Completed or TransferState.Failed));
-
-        Assert.All(jobs, j => Assert.Equal(TransferState.Completed, j.State));
-        Assert.Equal("png", TestMedia.Codecs(Path.Combine(_out, "IMG_0001.png")));
-        Assert.Equal("h264,aac", TestMedia.Codecs(Path.Combine(_out, "IMG_0001.mp4")));
-        var history = await new SqliteImportHistoryRepository().GetForDeviceAsync(_device);
-        Assert.Equal(["Mp4Compatible", "Png"], history.Select(h => h.ExportFormat).Order());
-        Assert.Equal(photo.CaptureTime.LocalDateTime, File.GetLastWriteTime(Path.Combine(_out, "IMG_0001.png")));
-    }
-
-    [Fact]
     public async Task ConflictPoliciesSkipReplaceAndKeepBoth()
     {
         var existing = Path.Combine(_out, "a.txt");

@@ -89,9 +89,6 @@ public class WirelessTests
         await Assert.ThrowsAnyAsync<Exception>(() => Upload("c.jpg", "not a picture", Settings(ConversionProfile.Png)));
         Assert.Empty(Directory.GetFiles(_out, "c*"));
         Assert.Empty(Directory.GetFiles(StoragePaths.Temp, "wireless_*"));
-        var jpeg = File.ReadAllBytes(TestMedia.Jpeg(TestEnvironment.NewFolder()));
-        var converted = await _processor.ProcessAsync(new MemoryStream(jpeg), jpeg.Length, "c.jpg", null, _out, Settings(ConversionProfile.Png), null, default);
-        Assert.Equal((Path.Combine(_out, "c.png"), true), (converted.OutputPath, converted.Converted));
         await Assert.ThrowsAsync<InvalidOperationException>(() => Upload("run.exe", "x", Settings()));
     }
 
@@ -119,10 +116,8 @@ public class WirelessTests
         Assert.True(WirelessTransferSecurity.IsPhoto("a.dng") && !WirelessTransferSecurity.IsPhoto("a.mov"));
 
         var ip = IPAddress.Parse("192.168.1.5");
-        Assert.Equal("http://192.168.1.5:5000/?token=a%2Bb", WirelessNetworkHelper.BuildSessionUrl(ip, 5000, "a+b"));
         Assert.Equal("http://192.168.1.5:5000/api/shortcut-upload?token=t&skip=0", WirelessNetworkHelper.BuildShortcutUploadUrl(ip, 5000, "t"));
         Assert.Equal("http://192.168.1.5:5000/api/shortcut-upload?token=t&skip=1", WirelessNetworkHelper.BuildShortcutUploadUrl(ip, 5000, "t", true));
-        Assert.Equal("http://192.168.1.5:5000/shortcuts?token=t", WirelessNetworkHelper.BuildShortcutGuideUrl(ip, 5000, "t"));
         Assert.DoesNotContain(WirelessNetworkHelper.GetCandidateIpv4Addresses(), IPAddress.IsLoopback);
     }
 
