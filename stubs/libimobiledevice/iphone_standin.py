@@ -57,7 +57,7 @@ def idevice_id(args):
 def connect(args, exit_code):
     """The phone asked for with -u; exits the way the tool does when it is missing or locked."""
     root, info = phone()
-    udid = option(args, ["-u", "--udid"])
+    udid = option(args, ["-u"])
     if not root or (udid and udid != info.get("UniqueDeviceID")):
         fail(f"ERROR: Device {udid} not found!" if udid else "ERROR: No device found!", exit_code)
     if info.get("PasscodeLocked", "").lower() == "true":
@@ -83,8 +83,8 @@ def idevicepair(args):
 
 def afcclient(args):
     root, info = phone()
-    udid = option(args, ["-u", "--udid"])
-    app = option(args, ["--documents", "--container"])
+    udid = option(args, ["-u"])
+    app = option(args, ["--documents"])
     if args and args[0] == "--":
         args = args[1:]
     if not root or (udid and udid != info.get("UniqueDeviceID")):
@@ -110,9 +110,9 @@ def afcclient(args):
         fail(f"Error: Failed to {action} '{path}': {reason}", 0, sys.stdout)
 
     command, rest = args[0], args[1:]
-    if command in ("ls", "list"):
-        detailed = bool(rest) and rest[0] == "-l"
-        path = (rest[1:] if detailed else rest or ["/"])[0]
+    if command == "ls":
+        detailed = rest[0] == "-l"
+        path = rest[-1]
         folder = local(path)
         if not os.path.isdir(folder):
             error("list", path)
@@ -132,23 +132,17 @@ def afcclient(args):
         path = local(rest[0])
         if not os.path.exists(path):
             error("get info for", rest[0])
-        st = os.stat(path)
-        print(f"st_size: {st.st_size}")
-        print(f"st_ifmt: {'S_IFDIR' if os.path.isdir(path) else 'S_IFREG'}")
-        print(f"st_mtime: {st.st_mtime_ns}")
-        print(f"st_birthtime: {st.st_mtime_ns}")
+        print(f"st_size: {os.path.getsize(path)}")
     elif command == "get":
         source = local(rest[0])
         if not os.path.isfile(source):
             error("open", rest[0])
         shutil.copyfile(source, rest[1])
     elif command == "put":
-        force = "-f" in rest
-        rest = [r for r in rest if r != "-f"]
         target = local(rest[1])
         if not os.path.isfile(rest[0]):
             fail(f"Error: Failed to open local file '{rest[0]}'", 0, sys.stdout)
-        if os.path.exists(target) and not force:
+        if os.path.exists(target):
             fail(f"Error: Failed to write into existing file without '-f' option: {rest[1]}", 0, sys.stdout)
         if not os.path.isdir(os.path.dirname(target)):
             error("open", rest[1])
@@ -158,21 +152,16 @@ def afcclient(args):
         if os.path.exists(target):
             error("create directory", rest[0], "Object exists (16)")
         os.makedirs(target)
-    elif command in ("mv", "rename"):
+    elif command == "mv":
         source, target = local(rest[0]), local(rest[1])
         if not os.path.exists(source):
             error("rename", rest[0])
         os.replace(source, target)
     elif command == "rm":
         target = local(rest[0])
-        if not os.path.exists(target):
+        if not os.path.isfile(target):
             error("remove", rest[0])
-        if os.path.isdir(target):
-            if os.listdir(target):
-                error("remove", rest[0], "Directory not empty (33)")
-            os.rmdir(target)
-        else:
-            os.remove(target)
+        os.remove(target)
     else:
         fail(f"Error: Unknown command '{command}'", 1)
 
