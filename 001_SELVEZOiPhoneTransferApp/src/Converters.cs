@@ -23,6 +23,16 @@ public sealed class EnumLabelConverter : IValueConverter
             ConflictPolicy.Replace => "Ghi đè file đã có",
             ConflictPolicy.KeepBoth => "Giữ cả hai (thêm số vào tên mới)",
             ConflictPolicy.Ask => "Hỏi tôi mỗi lần (khuyên dùng)",
+            MediaKind.Photo => "Ảnh",
+            MediaKind.Video => "Video",
+            MediaKind.LivePhoto => "Live Photo",
+            MediaKind.Other => "Khác",
+            MediaKind.Audio => "Âm thanh",
+            MediaKind.Thumbnail => "Ảnh thu nhỏ",
+            MediaKind.Screenshot => "Ảnh chụp màn hình",
+            MediaSourceKind.UsbLocal => "iPhone (USB)",
+            MediaSourceKind.ICloudLocal => "iCloud (đã tải)",
+            MediaSourceKind.ICloudPlaceholder => "iCloud (chưa tải)",
             int quality => $"{quality}%",
             _ => value?.ToString() ?? string.Empty
         };

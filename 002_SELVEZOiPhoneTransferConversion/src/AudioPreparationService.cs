@@ -6,9 +6,11 @@ namespace SELVEZO.iPhoneTransfer.Conversion;
 /// Prepares a music file for the phone: AAC 256 kbps or ALAC in an .m4a container, or an unchanged
 /// copy.
 /// </summary>
-public sealed class AudioPreparationService(FfmpegLocator locator)
+public sealed class AudioPreparationService
 {
-    private readonly string? _ffmpeg = locator.Locate();
+    private readonly string? _ffmpeg;
+
+    public AudioPreparationService(FfmpegLocator locator) => _ffmpeg = locator.Locate();
 
     /// <summary>
     /// Writes beside the destination and moves the result into place only once it is complete.

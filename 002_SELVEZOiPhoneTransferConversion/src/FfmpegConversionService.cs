@@ -7,11 +7,13 @@ namespace SELVEZO.iPhoneTransfer.Conversion;
 /// Converts photos, videos and audio with ffmpeg; photos get their EXIF and colour profile back
 /// from the original afterwards.
 /// </summary>
-public sealed class FfmpegConversionService(FfmpegLocator locator) : IConversionService
+public sealed class FfmpegConversionService : IConversionService
 {
     internal const string MissingMessage = "Không tìm thấy ffmpeg. Hãy cài lại SELVEZO Transfer for iPhone (ffmpeg nằm trong thư mục tools\\ffmpeg) hoặc thêm ffmpeg vào PATH.";
 
-    private readonly string? _ffmpeg = locator.Locate();
+    private readonly string? _ffmpeg;
+
+    public FfmpegConversionService(FfmpegLocator locator) => _ffmpeg = locator.Locate();
 
     /// <summary>
     /// Read after each photo conversion; false removes GPS from the copied EXIF.

@@ -35,7 +35,7 @@ public static class LocalMediaSignatureProbe
    var brand=System.Text.Encoding.ASCII.GetString(header.Slice(8,4));
    if(brand is "heic" or "hevc" or "heix" or "hevx" or "heim" or "heis" or "avis" or "mif1" or "msf1" or "avif")return MediaKind.Photo;
    // Brands are matched exactly and case-sensitively, including trailing spaces such as "qt  "; an
-   // unlisted brand falls through to Unknown.
+   // unlisted brand falls through to Other.
    if(brand is "qt  " or "isom" or "iso2" or "mp41" or "mp42" or "M4V " or "avc1" or "hvc1" or "hev1")return MediaKind.Video;
   }
   return MediaKind.Other;

@@ -8,9 +8,11 @@ namespace SELVEZO.iPhoneTransfer.Device;
 /// <summary>
 /// A device's last scanned items, kept as JSON so the list shows before the device answers.
 /// </summary>
-public sealed class MediaInventoryCache(string? root)
+public sealed class MediaInventoryCache
 {
-    private readonly string _root = root ?? DeviceCacheFile.DefaultRoot("inventory");
+    private readonly string _root;
+
+    public MediaInventoryCache(string? root) => _root = root ?? DeviceCacheFile.DefaultRoot("inventory");
 
     /// <summary>A missing or unreadable file gives an empty list.</summary>
     public async Task<IReadOnlyList<MediaItem>> LoadAsync(string deviceId, CancellationToken ct)
@@ -70,9 +72,11 @@ public sealed record AfcIndexEntry(long Size, long CreatedUnixMs);
 /// <summary>
 /// What AFC reported for each camera file, kept per device so later scans need no stat call.
 /// </summary>
-public sealed class AfcIndexCache(string? root = null)
+public sealed class AfcIndexCache
 {
-    private readonly string _root = root ?? DeviceCacheFile.DefaultRoot("afc-index");
+    private readonly string _root;
+
+    public AfcIndexCache(string? root = null) => _root = root ?? DeviceCacheFile.DefaultRoot("afc-index");
 
     public IReadOnlyDictionary<string, AfcIndexEntry> Load(string udid)
     {

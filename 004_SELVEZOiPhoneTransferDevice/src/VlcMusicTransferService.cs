@@ -4,11 +4,14 @@ namespace SELVEZO.iPhoneTransfer.Device;
 /// Copies music into the Documents folder of VLC for Mobile on the iPhone, where VLC plays it. Only
 /// adds: files already there are skipped or kept beside under a new name, never replaced.
 /// </summary>
-public sealed class VlcMusicTransferService(IAppDocumentsClient client)
+public sealed class VlcMusicTransferService
 {
     public const string App = "org.videolan.vlc-ios";
     /// <summary>Upper bound of folder depth when listing VLC's songs.</summary>
     private const int MaxDepth = 6;
+    private readonly IAppDocumentsClient _client;
+
+    public VlcMusicTransferService(IAppDocumentsClient client) => _client = client;
 
     /// <summary>A name the phone accepts: invalid file-name characters and '/' become '_'.</summary>
     public static string SafeName(string value, string fallback)
@@ -20,7 +23,7 @@ public sealed class VlcMusicTransferService(IAppDocumentsClient client)
 
     public async Task<VlcCheckResult> CheckAsync(string udid, CancellationToken ct)
     {
-        var result = await client.ListAsync(udid, App, AppDocumentsCommandPolicy.DocumentsRoot, ct);
+        var result = await _client.ListAsync(udid, App, AppDocumentsCommandPolicy.DocumentsRoot, ct);
         var state = result.Outcome switch
         {
             DocumentsOutcome.Ok => VlcCheckState.Ready,
@@ -49,9 +52,9 @@ public sealed class VlcMusicTransferService(IAppDocumentsClient client)
         var existing = new Dictionary<string, long>(StringComparer.Ordinal);
         foreach (var step in new Func<Task<DocumentsCommandResult>>[]
         {
-            () => client.MakeDirectoryAsync(udid, App, AppDocumentsCommandPolicy.SelvezoFolder, ct),
-            () => client.MakeDirectoryAsync(udid, App, folder, ct),
-            () => client.ListAsync(udid, App, folder, ct),
+            () => _client.MakeDirectoryAsync(udid, App, AppDocumentsCommandPolicy.SelvezoFolder, ct),
+            () => _client.MakeDirectoryAsync(udid, App, folder, ct),
+            () => _client.ListAsync(udid, App, folder, ct),
         })
         {
             var r = await step();
@@ -93,8 +96,8 @@ public sealed class VlcMusicTransferService(IAppDocumentsClient client)
             DocumentsCommandResult step;
             try
             {
-                step = await client.PutAsync(udid, App, item.LocalPath, temp, ct);
-                if (step.Ok) step = await client.RenameAsync(udid, App, temp, folder + "/" + name, ct);
+                step = await _client.PutAsync(udid, App, item.LocalPath, temp, ct);
+                if (step.Ok) step = await _client.RenameAsync(udid, App, temp, folder + "/" + name, ct);
             }
             catch (OperationCanceledException)
             {
@@ -121,7 +124,7 @@ public sealed class VlcMusicTransferService(IAppDocumentsClient client)
     public async Task<VlcListResult> ListSongsAsync(string udid, CancellationToken ct)
     {
         var songs = new List<VlcSong>();
-        var root = await client.ListAsync(udid, App, AppDocumentsCommandPolicy.DocumentsRoot, ct);
+        var root = await _client.ListAsync(udid, App, AppDocumentsCommandPolicy.DocumentsRoot, ct);
         if (!root.Ok) return new VlcListResult(root.Outcome, songs, root.Detail);
         await AddAsync(AppDocumentsCommandPolicy.DocumentsRoot, root.Entries ?? [], 0);
         return new VlcListResult(DocumentsOutcome.Ok, songs, "");
@@ -139,7 +142,7 @@ public sealed class VlcMusicTransferService(IAppDocumentsClient client)
                     continue;
                 }
                 if (depth >= MaxDepth) continue;
-                var children = await client.ListAsync(udid, App, remote, ct);
+                var children = await _client.ListAsync(udid, App, remote, ct);
                 if (children.Ok) await AddAsync(remote, children.Entries ?? [], depth + 1);
             }
         }
@@ -147,6 +150,6 @@ public sealed class VlcMusicTransferService(IAppDocumentsClient client)
 
     private async Task RemoveQuietlyAsync(string udid, string remotePath)
     {
-        try { await client.RemoveAsync(udid, App, remotePath, CancellationToken.None); } catch { }
+        try { await _client.RemoveAsync(udid, App, remotePath, CancellationToken.None); } catch { }
     }
 }

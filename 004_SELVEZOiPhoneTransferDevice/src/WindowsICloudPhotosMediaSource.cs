@@ -8,10 +8,18 @@ namespace SELVEZO.iPhoneTransfer.Device;
 /// The iCloud Photos folders of iCloud for Windows as a media source. Files still on iCloud only
 /// (placeholders) are listed, but downloaded only after the user agreed for this session.
 /// </summary>
-public sealed class WindowsICloudPhotosMediaSource(ICloudPhotosRootLocator locator, ICloudPlaceholderService placeholders) : ICloudPhotosMediaSource
+public sealed class WindowsICloudPhotosMediaSource : ICloudPhotosMediaSource
 {
     public const string ObjectPrefix = "icloud:";
     private const int BatchSize = 64;
+    private readonly ICloudPhotosRootLocator _locator;
+    private readonly ICloudPlaceholderService _placeholders;
+
+    public WindowsICloudPhotosMediaSource(ICloudPhotosRootLocator locator, ICloudPlaceholderService placeholders)
+    {
+        _locator = locator;
+        _placeholders = placeholders;
+    }
 
     public bool IsAvailable { get; private set; }
     public string RootPath { get; private set; } = "";
@@ -26,7 +34,7 @@ public sealed class WindowsICloudPhotosMediaSource(ICloudPhotosRootLocator locat
 
     public Task<IReadOnlyList<MediaItem>> EnumerateAsync(IProgress<MediaScanBatch>? progress, CancellationToken ct) => Task.Run<IReadOnlyList<MediaItem>>(() =>
     {
-        var roots = locator.FindRoots();
+        var roots = _locator.FindRoots();
         IsAvailable = roots.Count > 0;
         RootPath = roots.FirstOrDefault() ?? "";
         var items = new List<MediaItem>();
@@ -41,7 +49,7 @@ public sealed class WindowsICloudPhotosMediaSource(ICloudPhotosRootLocator locat
                 var kind = MediaClassifier.Classify(file);
                 if (kind is MediaKind.Other or MediaKind.Thumbnail || !seen.Add(Path.GetFullPath(file))) continue;
                 var info = new FileInfo(file);
-                var placeholder = placeholders.Inspect(file).NeedsHydration;
+                var placeholder = _placeholders.Inspect(file).NeedsHydration;
                 var item = new MediaItem(
                     "icloud-" + Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(info.FullName.ToUpperInvariant() + "|" + info.Length))[..12]),
                     info.Name, kind, info.Length, new DateTimeOffset(info.LastWriteTime),
@@ -68,11 +76,11 @@ public sealed class WindowsICloudPhotosMediaSource(ICloudPhotosRootLocator locat
         var path = item.SourceObjectId is { } id && id.StartsWith(ObjectPrefix, StringComparison.OrdinalIgnoreCase)
             ? id[ObjectPrefix.Length..]
             : throw new InvalidOperationException("Mục này không đến từ iCloud Photos.");
-        if (placeholders.Inspect(path).NeedsHydration)
+        if (_placeholders.Inspect(path).NeedsHydration)
         {
             if (!HydrationAllowedForSession)
                 throw new IOException($"“{item.OriginalName}” vẫn nằm trên iCloud, chưa tải về máy. Hãy đồng ý tải từ iCloud rồi xuất lại.");
-            await placeholders.HydrateAsync(path, ct);
+            await _placeholders.HydrateAsync(path, ct);
         }
         await using var input = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite, 1024 * 1024, useAsync: true);
         var buffer = new byte[1024 * 1024];

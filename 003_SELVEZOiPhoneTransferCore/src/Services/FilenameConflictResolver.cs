@@ -4,14 +4,18 @@ namespace SELVEZO.iPhoneTransfer.Core.Services;
 /// Chooses the target path for a file under a conflict policy; exists tells whether a path is
 /// taken.
 /// </summary>
-public sealed class FilenameConflictResolver(Func<string, bool> exists)
+public sealed class FilenameConflictResolver
 {
+    private readonly Func<string, bool> _exists;
+
+    public FilenameConflictResolver(Func<string, bool> exists) => _exists = exists;
+
     /// <summary>
     /// Null means skip. Ask, when it reaches here unresolved, keeps both like KeepBoth.
     /// </summary>
     public string? Resolve(string desired, ConflictPolicy policy)
     {
-        if (!exists(desired)) return desired;
+        if (!_exists(desired)) return desired;
         return policy switch
         {
             ConflictPolicy.Skip => null,
@@ -31,7 +35,7 @@ public sealed class FilenameConflictResolver(Func<string, bool> exists)
         for (var n = 2; ; n++)
         {
             var candidate = Path.Combine(directory, $"{stem} ({n}){ext}");
-            if (!exists(candidate)) return candidate;
+            if (!_exists(candidate)) return candidate;
         }
     }
 }
