@@ -1,3 +1,5 @@
+using SELVEZO.iPhoneTransfer.Core.Services;
+
 namespace SELVEZO.iPhoneTransfer.Device;
 
 /// <summary>
@@ -85,11 +87,7 @@ public sealed class VlcMusicTransferService
                 // kept beside it as "name (2).ext", the first free number, unless a numbered copy of
                 // that size is already there.
                 if (onPhone == size) { already.Add(item.LocalPath); continue; }
-                var stem = Path.GetFileNameWithoutExtension(name);
-                var ext = Path.GetExtension(name);
-                var n = 2;
-                while (existing.TryGetValue($"{stem} ({n}){ext}", out var numbered) && numbered != size) n++;
-                name = $"{stem} ({n}){ext}";
+                name = new FilenameConflictResolver(n => existing.TryGetValue(n, out var numbered) && numbered != size).KeepBothPath(name);
                 if (existing.ContainsKey(name)) { already.Add(item.LocalPath); continue; }
             }
             var temp = $"{folder}/.selvezo-{Guid.NewGuid():N}.partial";

@@ -47,8 +47,7 @@ public sealed class TransferWorker
                 // Even when the photo is skipped, its Live Photo video is still exported if this
                 // session already wrote the photo into this folder and it still exists, so a rerun
                 // can fill in a missing video.
-                if (HasCompanion(r.Item) && _ownerOutputs.TryGetValue(r.Item.StableId, out var existingPhoto) && File.Exists(existingPhoto)
-                    && SameFolderAndExtension(existingPhoto, Path.Combine(r.DestinationDirectory, outputName)))
+                if (HasCompanion(r.Item) && OwnOutputLike(r.Item.StableId, Path.Combine(r.DestinationDirectory, outputName)) is not null)
                 {
                     try { if (await ExportLivePhotoCompanionAsync(job, r, resolver, conflict, ct)) status += " • đã bổ sung video Live Photo"; }
                     catch (Exception ex) when (ex is not OperationCanceledException)
@@ -320,7 +319,7 @@ public sealed class TransferWorker
             // If this same item already produced a file in the same folder with the same
             // extension, skip returns null and overwrite reuses that exact path, even if the user
             // renamed nothing; this keeps a retry from creating a second copy.
-            if (_ownerOutputs.TryGetValue(ownerId, out var existingOwnOutput) && File.Exists(existingOwnOutput) && SameFolderAndExtension(existingOwnOutput, desired))
+            if (OwnOutputLike(ownerId, desired) is { } existingOwnOutput)
                 return policy == ConflictPolicy.Replace ? existingOwnOutput : null;
             // Skip and overwrite never apply to a target that another item claimed this session;
             // that case falls back to keep both.
@@ -330,6 +329,10 @@ public sealed class TransferWorker
 
         return resolver.Resolve(desired, policy);
     }
+
+    /// <summary>The file this item wrote this session, if it still exists in desired's folder with desired's extension.</summary>
+    private string? OwnOutputLike(string ownerId, string desired) =>
+        _ownerOutputs.TryGetValue(ownerId, out var output) && File.Exists(output) && SameFolderAndExtension(output, desired) ? output : null;
 
     private static bool SameFolderAndExtension(string a, string b) =>
         string.Equals(Path.GetDirectoryName(a), Path.GetDirectoryName(b), StringComparison.OrdinalIgnoreCase) &&
