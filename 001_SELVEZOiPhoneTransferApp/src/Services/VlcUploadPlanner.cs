@@ -35,10 +35,10 @@ public sealed class VlcUploadPlanner
             ct.ThrowIfCancellationRequested();
             if (!File.Exists(track.SourcePath)) { track.State = MusicTrackState.Failed; track.StatusText = "Không tìm thấy file gốc trên máy"; continue; }
             // Playable files upload unchanged under their own name, and any earlier Failed state
-            // is overwritten with Ready.
+            // and its message are overwritten with Ready.
             if (VlcCompatibility.PlaysDirectly(track.SourcePath))
             {
-                track.State = MusicTrackState.Ready;
+                track.State = MusicTrackState.Ready; track.StatusText = "Sẵn sàng";
                 plan.Add(new VlcPlannedTrack(track, track.SourcePath, Path.GetFileName(track.SourcePath)));
                 continue;
             }

@@ -115,6 +115,8 @@ namespace SELVEZO.iPhoneTransfer.App.Views
             catch (Exception ex)
             {
                 Services.FileLog.Write("R3 read-only iPhone Music failed", ex);
+                _deviceSnapshot = null;
+                BackupButton.IsEnabled = false;
                 DeviceMusicStatus.Text = "Không đọc được nhạc trên iPhone";
                 DeviceMusicInfo.Text = "Rút và cắm lại cáp, mở khóa iPhone rồi bấm Đọc lại. (Chi tiết ở phần Thông tin kỹ thuật.)";
                 DeviceMusicDiagnostics.Text = ex.ToString();
