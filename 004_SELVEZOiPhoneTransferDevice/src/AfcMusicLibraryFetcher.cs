@@ -61,7 +61,7 @@ public sealed class AfcMusicLibraryFetcher
     }
 
     private async Task<bool> TryGetOptionalAsync(string afc, string udid, string remote, string local, CancellationToken ct)
-    { try { var r = await _runner.RunAsync(afc, BuildGetArguments(udid, remote, local), TimeSpan.FromSeconds(20), ct); return r.Success && File.Exists(local) && new FileInfo(local).Length > 0; } catch { return false; } }
+    { try { var r = await _runner.RunAsync(afc, BuildGetArguments(udid, remote, local), TimeSpan.FromSeconds(20), ct); return r.Success && File.Exists(local) && new FileInfo(local).Length > 0; } catch (Exception ex) when (ex is not OperationCanceledException) { return false; } }
 
     /// <summary>
     /// Each character invalid in a Windows file name becomes '_', so the UDID is always usable as

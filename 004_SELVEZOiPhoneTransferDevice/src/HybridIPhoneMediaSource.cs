@@ -81,7 +81,8 @@ public sealed class HybridIPhoneMediaSource : IProgressiveDeviceMediaSource, IDe
 
         // iCloud starts first and is not awaited here, so it runs while the USB scan is awaited
         // below.
-        var cloudTask = _icloud.EnumerateAsync(cloudProgress, ct);
+        using var cloudCts = CancellationTokenSource.CreateLinkedTokenSource(ct);
+        var cloudTask = _icloud.EnumerateAsync(cloudProgress, cloudCts.Token);
         IReadOnlyList<MediaItem> usbFinal;
         try
         {
@@ -89,8 +90,9 @@ public sealed class HybridIPhoneMediaSource : IProgressiveDeviceMediaSource, IDe
         }
         catch
         {
-            // If USB fails, the iCloud task is still awaited so it does not run on unobserved; its
-            // own error is swallowed and the USB error is rethrown.
+            // If USB fails, the iCloud task is cancelled and awaited so it does not run on
+            // unobserved; its own error is swallowed and the USB error is rethrown.
+            cloudCts.Cancel();
             try { await cloudTask; } catch { }
             throw;
         }

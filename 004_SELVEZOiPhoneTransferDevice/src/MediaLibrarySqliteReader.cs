@@ -40,7 +40,7 @@ public sealed class MediaLibrarySqliteReader
             // A parser failure is turned into a note and an unsupported flag so playlists can
             // still be read.
             try { tracks = await ReadTracksAsync(connection, schema, ct); }
-            catch (Exception ex) { notes.Add("Track parser: " + ex.Message); trackSupported = false; }
+            catch (Exception ex) when (ex is not OperationCanceledException) { notes.Add("Track parser: " + ex.Message); trackSupported = false; }
         }
         else notes.Add("Không thấy bảng 'item'. Schema Music của iOS này chưa được parser v1.5A nhận dạng.");
 
@@ -50,7 +50,7 @@ public sealed class MediaLibrarySqliteReader
         {
             // Same as tracks: failure yields an empty list, a note and an unsupported flag.
             try { playlists = await ReadPlaylistsAsync(connection, schema, ct); }
-            catch (Exception ex) { notes.Add("Playlist parser: " + ex.Message); playlistSupported = false; }
+            catch (Exception ex) when (ex is not OperationCanceledException) { notes.Add("Playlist parser: " + ex.Message); playlistSupported = false; }
         }
         else notes.Add("Không thấy cặp bảng container/container_item; playlist được đánh dấu chưa hỗ trợ thay vì suy đoán.");
 

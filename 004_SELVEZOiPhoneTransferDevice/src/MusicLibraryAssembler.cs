@@ -99,8 +99,9 @@ public sealed class MusicLibraryAssembler
                 DevicePath: physical.DevicePath,
                 PhysicalSourceConfirmed: true);
             result.Add(track);
-            // Stops a second physical object with the same normalized path from being added again.
-            referenced.Add(key);
+            // Stops a second physical object with the same normalized path from being added again;
+            // objects without a path are all kept.
+            if (key.Length > 0) referenced.Add(key);
         }
 
         return result;

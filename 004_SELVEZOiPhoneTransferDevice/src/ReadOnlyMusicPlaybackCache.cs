@@ -206,6 +206,7 @@ public sealed class ReadOnlyMusicPlaybackCache : IMusicPlaybackCache
         List<FileInfo> files = Directory.EnumerateFiles(directory)
             .Where(x => !IsPartialFileName(x))
             .Select(x => new FileInfo(x))
+            .Where(x => x.Exists)
             .OrderBy(x => x.LastAccessTimeUtc)
             .ToList();
         long total = files.Sum(x => x.Length);

@@ -50,9 +50,9 @@ public sealed class UsbIPhoneMediaSource : IProgressiveDeviceMediaSource, IDevic
             // Report the paired USB device even when WPD is unavailable and
             // AFC still needs to read the camera files.
         }
-        // Remembered so AFC devices can later fall back to, and copy through, the first WPD device
-        // found.
-        _lastWpdDeviceId = wpd.FirstOrDefault()?.DeviceId;
+        // Remembered so an AFC device can later fall back to, and copy through, the WPD device; only
+        // while one phone is connected, since the WPD device of another phone must not be read.
+        _lastWpdDeviceId = afc.Count <= 1 && wpd.Count == 1 ? wpd[0].DeviceId : null;
         // AFC results win whenever AFC sees any device; WPD devices appear only when AFC lists
         // none.
         return afc.Count > 0 ? afc : wpd;
@@ -69,6 +69,7 @@ public sealed class UsbIPhoneMediaSource : IProgressiveDeviceMediaSource, IDevic
         // Device ids not issued by AFC go straight to WPD with no fallback.
         if (!AfcIPhoneMediaSource.IsAfcDevice(deviceId))
             return await _wpd.GetMediaProgressiveAsync(deviceId, deepRefresh, progress, ct);
+        _diagnostics.Remove(deviceId);
         try
         {
             var media = await _afc.GetMediaProgressiveAsync(deviceId, deepRefresh, progress, ct);

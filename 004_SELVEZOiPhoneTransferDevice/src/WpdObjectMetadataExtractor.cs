@@ -158,7 +158,7 @@ public static class WpdObjectMetadataExtractor
             DateTimeOffset? dto = v switch
             {
                 DateTimeOffset d => d,
-                DateTime d => new DateTimeOffset(d),
+                DateTime d => d.Year > 1900 ? new DateTimeOffset(d) : null,
                 _ => DateTimeOffset.TryParse(v?.ToString(), out var parsed) ? parsed : (DateTimeOffset?)null,
             };
 

@@ -129,9 +129,24 @@ public class DevicePhotoTests
     [Fact]
     public void WpdMetadataIsReadFromTheDeviceFileInfo()
     {
-        var odd = WpdObjectMetadataExtractor.FromFileInfo("o2", "fallback", new { Name = "o2", OriginalFileName = "IMG_2.HEIC", Length = 0L, Size = 7L, DateCreated = new DateTime(1601, 1, 1), LastWriteTime = T0, Duration = 90_000 });
+        var odd = WpdObjectMetadataExtractor.FromFileInfo("o2", "fallback", new { Name = "o2", OriginalFileName = "IMG_2.HEIC", Length = 0L, Size = 7L, DateCreated = DateTime.MinValue, LastWriteTime = T0, Duration = 90_000 });
         Assert.Equal(("IMG_2.HEIC", 7L, T0, TimeSpan.FromSeconds(90)), (odd.Name, odd.Size, odd.Timestamp, odd.Duration));
         Assert.Equal(("fallback", 0L), (WpdObjectMetadataExtractor.FromFileInfo("o3", "fallback", null).Name, WpdObjectMetadataExtractor.FromFileInfo("o3", "fallback", null).Size));
+    }
+
+    [Fact]
+    public async Task AfcFailureFallsBackToWpdOnlyWhenOnePhoneIsConnected()
+    {
+        static ConnectedDevice Phone(string id) => new(id, "iPhone", "USB", TrustState.Trusted);
+        var afc = new FakeUsb([]) { Fail = true, Devices = [Phone("afc:A"), Phone("afc:B")] };
+        var wpd = new FakeUsb([]) { Devices = [Phone("wpd:1"), Phone("wpd:2")] };
+        var usb = new UsbIPhoneMediaSource(afc, afc, wpd, wpd);
+        await usb.GetConnectedDevicesAsync(default);
+        await Assert.ThrowsAsync<IOException>(() => usb.GetMediaAsync("afc:B", default));
+        (afc.Devices, wpd.Devices) = ([Phone("afc:B")], [Phone("wpd:2")]);
+        await usb.GetConnectedDevicesAsync(default);
+        await usb.GetMediaAsync("afc:B", default);
+        Assert.StartsWith("AFC lỗi (cable pulled)", usb.GetLastDiagnostic("afc:B"));
     }
 
     [Fact]

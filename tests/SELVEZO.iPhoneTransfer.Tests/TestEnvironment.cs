@@ -6,7 +6,7 @@ namespace SELVEZO.iPhoneTransfer.Tests;
 
 /// <summary>
 /// Points LocalApplicationData (XDG_DATA_HOME here) at a temporary folder before any test runs, so
-/// no test writes into the real profile.
+/// no test writes into the real profile, and sets the local time zone to UTC+7.
 /// </summary>
 internal static class TestEnvironment
 {
@@ -17,6 +17,9 @@ internal static class TestEnvironment
     {
         Directory.CreateDirectory(Root);
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Root, "data"));
+        // Local time is that of a zone ahead of UTC, as on the program's users' machines.
+        Environment.SetEnvironmentVariable("TZ", "Asia/Ho_Chi_Minh");
+        TimeZoneInfo.ClearCachedData();
         AppDomain.CurrentDomain.ProcessExit += (_, _) => { try { Directory.Delete(Root, true); } catch { } };
     }
 

@@ -135,11 +135,12 @@ internal sealed class FolderSource(string deviceId = "test-device") : IDeviceMed
     }
 }
 
-/// <summary>A USB source that reports a partial batch, then all its items; Fail makes the scan throw.</summary>
+/// <summary>A USB source that lists Devices and reports a partial batch, then all its items; Fail makes the scan throw.</summary>
 internal sealed class FakeUsb(MediaItem[] items) : IProgressiveDeviceMediaSource, IDeviceMediaDiagnostics
 {
     public bool Fail { get; set; }
-    public Task<IReadOnlyList<ConnectedDevice>> GetConnectedDevicesAsync(CancellationToken ct) => throw new NotSupportedException();
+    public ConnectedDevice[] Devices { get; set; } = [];
+    public Task<IReadOnlyList<ConnectedDevice>> GetConnectedDevicesAsync(CancellationToken ct) => Task.FromResult<IReadOnlyList<ConnectedDevice>>(Devices);
     public Task<IReadOnlyList<MediaItem>> GetMediaAsync(string deviceId, CancellationToken ct) => throw new NotSupportedException();
     public Task CopyToAsync(string deviceId, MediaItem item, Stream destination, IProgress<long>? bytesProgress = null, CancellationToken cancellationToken = default) => throw new NotSupportedException();
     public string? GetLastDiagnostic(string deviceId) => "usb diag";
