@@ -217,7 +217,7 @@ public sealed class TransferWorker
             EnsureNonEmpty(partial, "Video sau chuyển đổi không hợp lệ.");
             return (final, partial, false);
         }
-        catch
+        catch (Exception ex) when (ex is not OperationCanceledException)
         {
             SafeDelete(partial);
             // A failed Live Photo video conversion returns without rethrowing and with the partial
@@ -231,17 +231,17 @@ public sealed class TransferWorker
             if (policy == ConflictPolicy.Skip)
             {
                 // Under skip, the fallback keeps the converted name. If that name already exists
-                // the job is skipped; otherwise the source is fetched again into the deleted temp
-                // path, and the returned partial has been deleted, so the later non-empty check
-                // throws.
+                // the job is skipped; otherwise the original is fetched again into the partial,
+                // which the caller commits or, on failure, deletes.
                 if (File.Exists(final)) return (null!, partial, false);
                 Directory.CreateDirectory(StoragePaths.Temp);
                 job.State = TransferState.Copying; job.Status = "Đang lấy file gốc dự phòng";
-                await using (var fallback = new FileStream(source, FileMode.Create, FileAccess.Write, FileShare.None, 1024 * 1024, true))
+                await using (var fallback = new FileStream(partial, FileMode.Create, FileAccess.Write, FileShare.None, 1024 * 1024, true))
                     await _source.CopyToAsync(job.Request.DeviceId, job.Request.Item, fallback, cancellationToken: ct);
-                EnsureCompleteSource(source, job.Request.Item.FileSize);
+                EnsureCompleteSource(partial, job.Request.Item.FileSize);
                 job.State = TransferState.Converting; job.Status = "Đang chuyển đổi";
-                return (final, partial, false);
+                job.Error = "Chuyển đổi thất bại. Đã giữ file gốc thay vì bỏ qua item.\n";
+                return (final, partial, true);
             }
             // The fallback target uses the original file name and extension, so it goes through
             // conflict resolution again instead of reusing the converted name.
@@ -250,13 +250,18 @@ public sealed class TransferWorker
             if (final is null) return (final!, partial, false);
             partial = PartialFilePath.Create(final);
             job.State = TransferState.Copying; job.Status = "Đang xuất file gốc dự phòng";
-            await using (var output = new FileStream(partial, FileMode.Create, FileAccess.Write, FileShare.None, 1024 * 1024, true))
+            try
             {
-                var copy = new Progress<long>(n => job.Progress = job.Request.Item.FileSize > 0 ? Math.Min(0.94, n / (double)job.Request.Item.FileSize * 0.94) : 0.5);
-                await _source.CopyToAsync(job.Request.DeviceId, job.Request.Item, output, copy, ct);
-                await output.FlushAsync(ct);
+                await using (var output = new FileStream(partial, FileMode.Create, FileAccess.Write, FileShare.None, 1024 * 1024, true))
+                {
+                    var copy = new Progress<long>(n => job.Progress = job.Request.Item.FileSize > 0 ? Math.Min(0.94, n / (double)job.Request.Item.FileSize * 0.94) : 0.5);
+                    await _source.CopyToAsync(job.Request.DeviceId, job.Request.Item, output, copy, ct);
+                    await output.FlushAsync(ct);
+                }
+                EnsureCompleteSource(partial, job.Request.Item.FileSize);
             }
-            EnsureCompleteSource(partial, job.Request.Item.FileSize);
+            // The caller still holds the converted name's partial, so this one is removed here.
+            catch { SafeDelete(partial); throw; }
             job.State = TransferState.Verifying; job.Status = "Đang hoàn tất";
             // Setting Error here is what makes the final status read "kept original" instead of
             // plain "done".

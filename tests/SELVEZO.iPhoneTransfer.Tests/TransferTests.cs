@@ -103,6 +103,29 @@ public class TransferTests
         Assert.Equal("Hoàn tất • Đã giữ bản gốc", job.Status);
         Assert.Equal(Path.Combine(_out, "clip.mov"), job.OutputPath);
         Assert.Equal("KeepOriginal", Assert.Single(await new SqliteImportHistoryRepository().GetForDeviceAsync(_device)).ExportFormat);
+
+        // Under Skip the original is kept under the converted name.
+        job = await Run(FolderSource.Item(Text("skip.mov", "not a video"), MediaKind.Video), ConversionProfile.Mp4Smaller, ConflictPolicy.Skip);
+        Assert.Equal((TransferState.Completed, "not a video"), (job.State, File.ReadAllText(Path.Combine(_out, "skip.mp4"))));
+
+        // A short fallback copy fails the job and leaves no partial file.
+        var calls = 0;
+        _source.Copy = (item, stream, ct) => ++calls == 1 ? File.OpenRead(item.SourceObjectId!).CopyToAsync(stream, ct) : stream.WriteAsync(new byte[3], ct).AsTask();
+        Assert.Equal(TransferState.Failed, (await Run(FolderSource.Item(Text("short.mov", "not a video"), MediaKind.Video), ConversionProfile.Mp4Smaller)).State);
+        Assert.DoesNotContain(Directory.GetFiles(_out), f => f.Contains(".partial"));
+    }
+
+    [Fact]
+    public async Task CancellingALivePhotoVideoConversionIsReportedAsCancelled()
+    {
+        var conversion = new HangingVideoConversion();
+        var worker = new TransferWorker(_source, conversion, new SqliteImportHistoryRepository());
+        var job = Job(FolderSource.Item(Text("IMG_1.JPG", "photo"), MediaKind.LivePhoto, Text("IMG_1.MOV", "movie")), ConversionProfile.Jpeg);
+        var run = worker.ExecuteAsync(job, job.Cancellation.Token);
+        await TestMedia.Until(() => conversion.Converting);
+        job.Cancellation.Cancel();
+        await run;
+        Assert.Equal("Đã hủy phần video của Live Photo.\n", job.Error);
     }
 
     [Fact]
@@ -144,6 +167,21 @@ public class TransferTests
         await TestMedia.Until(() => running.State == TransferState.Copying);
         service.CancelAll();
         await TestMedia.Until(() => running.State == TransferState.Cancelled && queued.State == TransferState.Cancelled);
+    }
+
+    /// <summary>Copies photos as they are; a video conversion runs until it is cancelled.</summary>
+    private sealed class HangingVideoConversion : IConversionService
+    {
+        public bool Converting { get; private set; }
+        public bool IsAvailable => true;
+        public Task ConvertAsync(string sourcePath, string destinationPath, ConversionProfile profile, int jpegQuality, bool preferHardware, IProgress<double>? progress, CancellationToken ct) => throw new NotSupportedException();
+
+        public async Task ConvertAsync(ConversionRequest request, CancellationToken ct)
+        {
+            if (request.Profile == ConversionProfile.Jpeg) { File.Copy(request.SourcePath, request.DestinationPath); return; }
+            Converting = true;
+            await Task.Delay(Timeout.Infinite, ct);
+        }
     }
 
     private sealed class CountingPrompt(ConflictAnswer answer) : IConflictPrompt
