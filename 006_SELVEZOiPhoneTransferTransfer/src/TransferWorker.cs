@@ -234,7 +234,6 @@ public sealed class TransferWorker
                 // the job is skipped; otherwise the original is fetched again into the partial,
                 // which the caller commits or, on failure, deletes.
                 if (File.Exists(final)) return (null!, partial, false);
-                Directory.CreateDirectory(StoragePaths.Temp);
                 job.State = TransferState.Copying; job.Status = "Đang lấy file gốc dự phòng";
                 await using (var fallback = new FileStream(partial, FileMode.Create, FileAccess.Write, FileShare.None, 1024 * 1024, true))
                     await _source.CopyToAsync(job.Request.DeviceId, job.Request.Item, fallback, cancellationToken: ct);
