@@ -55,12 +55,12 @@ public sealed class WirelessUploadProcessor
             // Kiểm tra cả hai vị trí trên đĩa (bao gồm nhãn backup) và hàng đợi RAM —
             // nếu không, trùng tên đồng thời pick cùng một nhãn "(N)" như file task trước.
             Func<string, bool> exists = path => _inFlight.Contains(path) || File.Exists(path);
-            var fsFinder = new FilenameConflictResolver(exists);
-            final = skipExisting && exists(desired) ? null : fsFinder.Resolve(desired, settings.ConflictPolicy);
+            var resolver = new FilenameConflictResolver(exists);
+            final = skipExisting && exists(desired) ? null : resolver.Resolve(desired, settings.ConflictPolicy);
             // If the chosen policy returns a path another upload already holds, fall back to a
             // numbered backup name instead.
             if (final != null && _inFlight.Contains(final))
-                final = fsFinder.Resolve(desired, ConflictPolicy.KeepBoth);
+                final = resolver.Resolve(desired, ConflictPolicy.KeepBoth);
             if (final != null)
                 _inFlight.Add(final);
         }
@@ -162,7 +162,7 @@ public sealed class WirelessUploadProcessor
     }
 
     /// <summary>
-    /// Converted profiles keep the stem and change the extension, e.g. IMG_1.HEIC with PhotoJpeg
+    /// Converted profiles keep the stem and change the extension, e.g. IMG_1.HEIC with Jpeg
     /// becomes IMG_1.jpg.
     /// </summary>
     private static string GetOutputName(string original, ConversionProfile profile)

@@ -114,7 +114,7 @@ namespace SELVEZO.iPhoneTransfer.App.Views
             }
             catch (Exception ex)
             {
-                Services.FileLog.Write("R3 read-only iPhone Music failed", ex);
+                Services.FileLog.Write("Read-only iPhone Music failed", ex);
                 _deviceSnapshot = null;
                 BackupButton.IsEnabled = false;
                 DeviceMusicStatus.Text = "Không đọc được nhạc trên iPhone";
@@ -480,10 +480,10 @@ namespace SELVEZO.iPhoneTransfer.App.Views
                 // that was synced by an old iTunes keeps its name and playlist but
                 // has lost its file, so this is what lets the user find their songs.
                 await Services.MusicBackup.WriteCsvAsync(
-                    Path.Combine(folder, "Danh sách bài hát.csv"),
+                    Path.Combine(folder, Services.MusicBackup.LibraryFile),
                     Services.MusicBackup.BuildLibraryCsv(snapshot));
                 await Services.MusicBackup.WriteCsvAsync(
-                    Path.Combine(folder, "Playlist.csv"),
+                    Path.Combine(folder, Services.MusicBackup.PlaylistFile),
                     Services.MusicBackup.BuildPlaylistCsv(snapshot));
 
                 foreach (var track in withFiles)
