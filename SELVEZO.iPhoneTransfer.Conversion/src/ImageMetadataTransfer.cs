@@ -38,9 +38,7 @@ public static class ImageMetadataTransfer
     {
         try
         {
-            var meta = ReadSourceMetadata(sourcePath);
-            var exif = meta.Exif;
-            var icc = meta.Icc;
+            var (exif, icc) = ReadSourceMetadata(sourcePath);
 
             // Orientation is reset first because the converted pixels are stored upright. If the
             // tag still said "rotate", viewers would turn the image a second time.
