@@ -116,15 +116,15 @@ public sealed class AfcclientDocumentsClient : IAppDocumentsClient
         if (entries == null)
         {
             // ls -l output nobody recognised — fall back to the bare-name listing.
-            var (o2, d2, plain) = await RunAsync(udid, bundleId, ["ls", remoteDir], TimeSpan.FromSeconds(30), ct);
-            if (plain == null || o2 != DocumentsOutcome.Ok)
+            var (plainOutcome, plainDetail, plain) = await RunAsync(udid, bundleId, ["ls", remoteDir], TimeSpan.FromSeconds(30), ct);
+            if (plain == null || plainOutcome != DocumentsOutcome.Ok)
             {
-                return new DocumentsCommandResult(o2, d2);
+                return new DocumentsCommandResult(plainOutcome, plainDetail);
             }
             var names = AfcDirectoryListing.Parse(plain);
             if (names == null)
             {
-                return new DocumentsCommandResult(DocumentsOutcome.Failed, d2);
+                return new DocumentsCommandResult(DocumentsOutcome.Failed, plainDetail);
             }
             // Plain names carry no type or size, so entries get Unknown kind and -1 as the size.
             entries = names.Select(n => new AfcDirectoryEntry(n, AfcEntryKind.Unknown, -1)).ToArray();

@@ -12,7 +12,7 @@ public sealed class LibimobiledeviceLocator{
   string? Find(string name){foreach(var root in roots.Distinct(StringComparer.OrdinalIgnoreCase)){try{var c=Path.Combine(root,name);if(File.Exists(c))return c;if(root.Equals(bundled,StringComparison.OrdinalIgnoreCase)){var nested=Directory.EnumerateFiles(root,name,SearchOption.AllDirectories).FirstOrDefault();if(nested is not null)return nested;}}catch{}}return null;}
   // The toolkit is ready only if all four executables are found; the order in Required fixes the
   // constructor argument positions below.
-  var paths=Required.Select(n=>(n,Find(n))).ToArray();var ready=paths.All(x=>x.Item2!=null);
-  return new LibimobiledeviceTools(ready,paths[0].Item2,paths[1].Item2,paths[2].Item2,paths[3].Item2,ready?"libimobiledevice toolkit ready":"Thiếu: "+string.Join(", ",paths.Where(x=>x.Item2==null).Select(x=>x.Item1)));
+  var paths=Required.Select(n=>(Name:n,Path:Find(n))).ToArray();var ready=paths.All(x=>x.Path!=null);
+  return new LibimobiledeviceTools(ready,paths[0].Path,paths[1].Path,paths[2].Path,paths[3].Path,ready?"libimobiledevice toolkit ready":"Thiếu: "+string.Join(", ",paths.Where(x=>x.Path==null).Select(x=>x.Name)));
  }
 }

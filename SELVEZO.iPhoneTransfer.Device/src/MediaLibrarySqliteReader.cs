@@ -85,7 +85,7 @@ public sealed class MediaLibrarySqliteReader
         {
             var columns = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
             await using var cmd = connection.CreateCommand();
-            cmd.CommandText = "PRAGMA table_info(" + Q(table) + ");";
+            cmd.CommandText = "PRAGMA table_info(" + QuoteIdentifier(table) + ");";
             await using var reader = await cmd.ExecuteReaderAsync(ct);
             while (await reader.ReadAsync(ct)) columns.Add(reader.GetString(1));
             result[table] = new TableInfo(table, columns);
@@ -103,7 +103,7 @@ public sealed class MediaLibrarySqliteReader
         string? Join(string tableName, string itemFk, string lookupKey, string alias)
         {
             if (!schema.TryGetValue(tableName, out var t) || !item.Columns.Contains(itemFk) || !t.Columns.Contains(lookupKey)) return null;
-            joins.Add($"LEFT JOIN {Q(t.Name)} {alias} ON {alias}.{Q(lookupKey)} = i.{Q(itemFk)}");
+            joins.Add($"LEFT JOIN {QuoteIdentifier(t.Name)} {alias} ON {alias}.{QuoteIdentifier(lookupKey)} = i.{QuoteIdentifier(itemFk)}");
             return alias;
         }
 
@@ -114,7 +114,7 @@ public sealed class MediaLibrarySqliteReader
         var genreAlias = Join("genre_map", "genre_id", "id", "gm");
         var baseAlias = Join("base_location", "base_location_id", "base_location_id", "bl");
 
-        string Col(string alias, string name) => alias + "." + Q(name);
+        string Col(string alias, string name) => alias + "." + QuoteIdentifier(name);
 
         // The id column is mandatory: without it tracks cannot be deduplicated or matched to
         // playlist entries, so this throws and ReadAsync records the message and marks tracks
@@ -125,8 +125,8 @@ public sealed class MediaLibrarySqliteReader
             var hit = Pick(item, names);
             return hit == null ? "NULL" : Col("i", hit);
         }
-        string ExtraCol(params string[] names) => extraAlias == null ? "NULL" : P(extraAlias, schema["item_extra"], names);
-        string AssocCol(string? alias, string table, params string[] names) => alias == null || !schema.TryGetValue(table, out var t) ? "NULL" : P(alias, t, names);
+        string ExtraCol(params string[] names) => extraAlias == null ? "NULL" : AliasedColumn(extraAlias, schema["item_extra"], names);
+        string AssocCol(string? alias, string table, params string[] names) => alias == null || !schema.TryGetValue(table, out var t) ? "NULL" : AliasedColumn(alias, t, names);
         string TrkCol(params string[] names)
         {
             // A column counts as a track column on item if any candidate exists there; otherwise
@@ -147,8 +147,8 @@ public sealed class MediaLibrarySqliteReader
 {ItemCol("track_number", "track")} AS selvezo_track,
 {TrkCol("year", "release_year")} AS selvezo_year,
 {(item.Columns.Contains("location") || item.Columns.Contains("relative_path") || item.Columns.Contains("path") ? ItemCol("location", "relative_path", "path") : ExtraCol("location", "relative_path", "path"))} AS selvezo_location,
-{(baseAlias == null ? "NULL" : P(baseAlias, schema["base_location"], "path", "location", "base_path"))} AS selvezo_base_path
-FROM {Q(item.Name)} i
+{(baseAlias == null ? "NULL" : AliasedColumn(baseAlias, schema["base_location"], "path", "location", "base_path"))} AS selvezo_base_path
+FROM {QuoteIdentifier(item.Name)} i
 {string.Join(Environment.NewLine, joins)};";
 
         await using var cmd = connection.CreateCommand();
@@ -197,10 +197,10 @@ FROM {Q(item.Name)} i
 
         // LEFT JOIN keeps playlists that have no entries, giving one row with a NULL item_id;
         // ordering by position when available keeps each playlist's track list in stored order.
-        var sql = $@"SELECT c.{Q(containerId)} AS playlist_id, c.{Q(name)} AS playlist_name, ci.{Q(itemPid)} AS item_id
-FROM {Q(container.Name)} c
-LEFT JOIN {Q(containerItem.Name)} ci ON ci.{Q(itemContainer)} = c.{Q(containerId)}
-ORDER BY c.{Q(name)} COLLATE NOCASE{(positionColumn == null ? "" : ", ci." + Q(positionColumn))};";
+        var sql = $@"SELECT c.{QuoteIdentifier(containerId)} AS playlist_id, c.{QuoteIdentifier(name)} AS playlist_name, ci.{QuoteIdentifier(itemPid)} AS item_id
+FROM {QuoteIdentifier(container.Name)} c
+LEFT JOIN {QuoteIdentifier(containerItem.Name)} ci ON ci.{QuoteIdentifier(itemContainer)} = c.{QuoteIdentifier(containerId)}
+ORDER BY c.{QuoteIdentifier(name)} COLLATE NOCASE{(positionColumn == null ? "" : ", ci." + QuoteIdentifier(positionColumn))};";
 
         await using var cmd = connection.CreateCommand();
         cmd.CommandText = sql;
@@ -214,10 +214,10 @@ ORDER BY c.{Q(name)} COLLATE NOCASE{(positionColumn == null ? "" : ", ci." + Q(p
             var playlistName = ScalarString(reader, "playlist_name"); if (string.IsNullOrWhiteSpace(playlistName)) playlistName = "Playlist";
             // A playlist's name is taken from its first row only; later rows for the same id just
             // append items.
-            if (!buckets.TryGetValue(id, out var item)) item = (playlistName, new List<string>());
+            if (!buckets.TryGetValue(id, out var bucket)) bucket = (playlistName, new List<string>());
             var itemId = ScalarString(reader, "item_id");
-            if (!string.IsNullOrWhiteSpace(itemId)) item.Items.Add(itemId);
-            buckets[id] = item;
+            if (!string.IsNullOrWhiteSpace(itemId)) bucket.Items.Add(itemId);
+            buckets[id] = bucket;
         }
         // Distinct keeps the first occurrence of each track id, so a track repeated in a playlist
         // is listed once.
@@ -231,10 +231,10 @@ ORDER BY c.{Q(name)} COLLATE NOCASE{(positionColumn == null ? "" : ", ci." + Q(p
     /// </summary>
     private static string? Pick(TableInfo table, params string[] candidates) => candidates.FirstOrDefault(table.Columns.Contains);
 
-    private static string P(string alias, TableInfo table, params string[] candidates)
+    private static string AliasedColumn(string alias, TableInfo table, params string[] candidates)
     {
         var hit = candidates.FirstOrDefault(table.Columns.Contains);
-        return hit == null ? "NULL" : alias + "." + Q(hit);
+        return hit == null ? "NULL" : alias + "." + QuoteIdentifier(hit);
     }
 
     /// <summary>
@@ -242,7 +242,7 @@ ORDER BY c.{Q(name)} COLLATE NOCASE{(positionColumn == null ? "" : ", ci." + Q(p
     /// SQL as a quoted identifier; parameters cannot bind identifiers, so every name in the
     /// generated SQL goes through here.
     /// </summary>
-    private static string Q(string identifier) => "\"" + identifier.Replace("\"", "\"\"") + "\"";
+    private static string QuoteIdentifier(string identifier) => "\"" + identifier.Replace("\"", "\"\"") + "\"";
 
     private static string ScalarString(SqliteDataReader reader, string name)
     {

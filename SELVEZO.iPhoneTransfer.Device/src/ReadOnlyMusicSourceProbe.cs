@@ -28,7 +28,7 @@ public sealed class ReadOnlyMusicSourceProbe
         progress?.Report("Đang quét thư mục Music trên iPhone…");
         // A root whose listing fails is noted and skipped; any one listable root marks the
         // physical store readable, even if it holds no audio.
-        foreach(string root in PhysicalRoots){var e=await TryListAsync(tools.AfcClientPath,device.Udid,root,scan,ct); if(e is null)notes.Add("Music root "+root+": unavailable or listing failed."); else {notes.Add($"Music root {root}: {e.Count} entries; sample: {string.Join(", ",e.Take(5).Select(x=>x.Name))}");int before=physical.Count;physicalReadable=true;await EnumeratePhysicalAsync(tools.AfcClientPath,device.Udid,root,e,physical,scan,ct,0);notes.Add($"Music root {root}: {physical.Count-before} audio files confirmed.");}}
+        foreach(string root in PhysicalRoots){var entries=await TryListAsync(tools.AfcClientPath,device.Udid,root,scan,ct); if(entries is null)notes.Add("Music root "+root+": unavailable or listing failed."); else {notes.Add($"Music root {root}: {entries.Count} entries; sample: {string.Join(", ",entries.Take(5).Select(x=>x.Name))}");int before=physical.Count;physicalReadable=true;await EnumeratePhysicalAsync(tools.AfcClientPath,device.Udid,root,entries,physical,scan,ct,0);notes.Add($"Music root {root}: {physical.Count-before} audio files confirmed.");}}
         if(scan.PlainListings>0)notes.Add($"afcclient 'ls -l' unusable for {scan.PlainListings} folder(s); their file sizes were read with one 'info' call per file.");
         progress?.Report("Đang sao chép thư viện Music (chỉ đọc)…");
         // The UDID becomes a folder name: invalid file-name characters turn into '_', and
@@ -37,7 +37,7 @@ public sealed class ReadOnlyMusicSourceProbe
         string safe=SafeSegment(device.Udid).Trim().Trim('.');string cache=PrepareSnapshotFolder(Path.Combine(_cacheRoot,safe.Length==0?"unknown":safe));
         // A candidate counts as downloaded only if the copy exists and is non-empty; otherwise the
         // tool's error text is kept as the reason.
-        var library=new List<LocalLibraryCandidate>();foreach(string remote in LibraryCandidates){string local=Path.Combine(cache,Path.GetFileName(remote));var ok=await TryGetAsync(tools.AfcClientPath,device.Udid,remote,local,ct);library.Add(new(remote,local,remote.EndsWith(".sqlitedb",StringComparison.OrdinalIgnoreCase),ok.ok,ok.ok?"Downloaded read-only snapshot":ok.message));}
+        var library=new List<LocalLibraryCandidate>();foreach(string remote in LibraryCandidates){string local=Path.Combine(cache,Path.GetFileName(remote));var copy=await TryGetAsync(tools.AfcClientPath,device.Udid,remote,local,ct);library.Add(new(remote,local,remote.EndsWith(".sqlitedb",StringComparison.OrdinalIgnoreCase),copy.ok,copy.ok?"Downloaded read-only snapshot":copy.message));}
         bool downloaded=library.Any(x=>x.Downloaded);if(physicalReadable && physical.Count==0)notes.Add("Physical Music root was readable but no recognized audio objects were found.");
         if(!physicalReadable)notes.Add("MUSIC_PHYSICAL_STORE_UNAVAILABLE: AFC did not expose any known physical Music root.");
         if(!downloaded)notes.Add("MUSIC_LIBRARY_METADATA_UNAVAILABLE: no candidate library metadata file could be copied read-only.");

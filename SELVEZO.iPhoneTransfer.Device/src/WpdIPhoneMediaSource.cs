@@ -512,12 +512,12 @@ public sealed class WpdIPhoneMediaSource : IProgressiveDeviceMediaSource, IDevic
         }
         // Several spellings of the storage root are probed because devices differ in which form
         // they accept; a candidate is kept if it lists anything.
-        foreach (var sh in new[] { @"\", @"/", "Internal Storage", @"\Internal Storage", @"/Internal Storage" })
+        foreach (var candidate in new[] { @"\", @"/", "Internal Storage", @"\Internal Storage", @"/Internal Storage" })
         {
-            var dirs = SafeGetDirectories(device, sh);
-            var files = SafeGetFiles(device, sh);
-            if (dirs.Count > 0 || files.Count > 0) AddCandidate(roots, sh);
-            foreach (var k in dirs) AddCandidate(roots, k);
+            var dirs = SafeGetDirectories(device, candidate);
+            var files = SafeGetFiles(device, candidate);
+            if (dirs.Count > 0 || files.Count > 0) AddCandidate(roots, candidate);
+            foreach (var directory in dirs) AddCandidate(roots, directory);
         }
 
         // Iterates over a snapshot because AddCandidate grows the list; children of the

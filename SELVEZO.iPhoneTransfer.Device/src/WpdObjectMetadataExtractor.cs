@@ -162,7 +162,7 @@ public static class WpdObjectMetadataExtractor
                 _ => DateTimeOffset.TryParse(v?.ToString(), out var parsed) ? parsed : (DateTimeOffset?)null,
             };
 
-            if (dto is { } d2 && d2.Year > 1900)
+            if (dto is { } date && date.Year > 1900)
             {
                 return dto;
             }
@@ -177,9 +177,9 @@ public static class WpdObjectMetadataExtractor
     private static TimeSpan? ReadTime(Type t, object o, params string[] names)
     {
         var v = Read(t, o, names);
-        if (v is TimeSpan t0)
+        if (v is TimeSpan span)
         {
-            return t0;
+            return span;
         }
 
         try
