@@ -85,7 +85,7 @@ public sealed class AfcIPhoneMediaSource : IProgressiveDeviceMediaSource, IDevic
     {
         // A deep refresh ignores the stored index, so every file is statted again; the result
         // still overwrites the index.
-        var known = deepRefresh ? (IReadOnlyDictionary<string, AfcIndexEntry>)new Dictionary<string, AfcIndexEntry>() : _index.Load(udid);
+        var known = deepRefresh ? new Dictionary<string, AfcIndexEntry>() : _index.Load(udid);
         var scan = ScanLibrary(session, udid, known, progress, ct);
         // Saving the index after a rescan drops entries for files no longer on the device, because
         // only paths seen in this scan are stored.

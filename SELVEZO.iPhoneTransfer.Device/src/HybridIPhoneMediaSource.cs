@@ -11,10 +11,10 @@ public sealed class HybridIPhoneMediaSource : IProgressiveDeviceMediaSource, IDe
     private readonly Dictionary<string, string> _diagnostics = new(StringComparer.OrdinalIgnoreCase);
 
     public HybridIPhoneMediaSource(WpdIPhoneMediaSource usb, ICloudPhotosMediaSource icloud)
-        : this((IProgressiveDeviceMediaSource)usb, (IDeviceMediaDiagnostics)usb, icloud) { }
+        : this(usb, usb, icloud) { }
 
     public HybridIPhoneMediaSource(UsbIPhoneMediaSource usb, ICloudPhotosMediaSource icloud)
-        : this((IProgressiveDeviceMediaSource)usb, (IDeviceMediaDiagnostics)usb, icloud) { }
+        : this(usb, usb, icloud) { }
 
     internal HybridIPhoneMediaSource(IProgressiveDeviceMediaSource usb, IDeviceMediaDiagnostics usbDiagnostics, ICloudPhotosMediaSource icloud)
     {
@@ -75,7 +75,7 @@ public sealed class HybridIPhoneMediaSource : IProgressiveDeviceMediaSource, IDe
                     cloudItems.AddRange(batch.Items);
                 }
                 else Upsert(cloudItems, batch.Items);
-                progress?.Report(batch with { Status = batch.Status, IsComplete = false });
+                progress?.Report(batch with { IsComplete = false });
             }
         });
 
@@ -135,7 +135,7 @@ public sealed class HybridIPhoneMediaSource : IProgressiveDeviceMediaSource, IDe
         // An item counts as iCloud by its source kind or by an "icloud:" object id prefix,
         // compared case-insensitively; anything else is copied from USB with deviceId.
         var isCloud = item.SourceKind is MediaSourceKind.ICloudLocal or MediaSourceKind.ICloudPlaceholder
-            || (item.SourceObjectId?.StartsWith("icloud:", StringComparison.OrdinalIgnoreCase) ?? false);
+            || (item.SourceObjectId?.StartsWith(WindowsICloudPhotosMediaSource.ObjectPrefix, StringComparison.OrdinalIgnoreCase) ?? false);
         return isCloud ? _icloud.CopyToAsync(item, destination, bytesProgress, ct) : _usb.CopyToAsync(deviceId, item, destination, bytesProgress, ct);
     }
 

@@ -37,7 +37,7 @@ internal sealed class AfcSession : IAfcFileSystem, IDisposable
 
     public static AfcDeviceProbe Probe(string udid)
     {
-        if (Native.LibimobiledeviceNative.idevice_new_with_options(out var device, udid, 2) != 0 || device == nint.Zero)
+        if (Native.LibimobiledeviceNative.idevice_new_with_options(out var device, udid, Native.LibimobiledeviceNative.IdeviceLookupUsbmux) != 0 || device == nint.Zero)
             return new(udid, null, TrustState.Unavailable, "usbmuxd: không mở được thiết bị");
         try
         {
@@ -66,9 +66,9 @@ internal sealed class AfcSession : IAfcFileSystem, IDisposable
     /// </summary>
     internal static TrustState TrustFromLockdown(int code) => code switch
     {
-        0 => TrustState.Trusted,
-        -17 => TrustState.Locked,
-        -19 or -18 => TrustState.NotTrusted,
+        Native.LibimobiledeviceNative.LockdownSuccess => TrustState.Trusted,
+        Native.LibimobiledeviceNative.LockdownPasswordProtected => TrustState.Locked,
+        Native.LibimobiledeviceNative.LockdownPairingDialogPending or Native.LibimobiledeviceNative.LockdownUserDeniedPairing => TrustState.NotTrusted,
         -20 or -21 or -29 or -31 => TrustState.NotTrusted,
         _ => TrustState.Unavailable,
     };
@@ -99,7 +99,7 @@ internal sealed class AfcSession : IAfcFileSystem, IDisposable
         {
             // The handles are written straight into the session fields, so the catch-all Dispose
             // below can free whatever was opened before a failure.
-            if (Native.LibimobiledeviceNative.idevice_new_with_options(out session._device, udid, 2) != 0 || session._device == nint.Zero)
+            if (Native.LibimobiledeviceNative.idevice_new_with_options(out session._device, udid, Native.LibimobiledeviceNative.IdeviceLookupUsbmux) != 0 || session._device == nint.Zero)
                 throw new IPhoneAccessException(TrustState.Unavailable, MessageFor(TrustState.Unavailable, name));
             var lockdownResult = Native.LibimobiledeviceNative.lockdownd_client_new_with_handshake(session._device, out session._lockdown, Label);
             if (lockdownResult != 0)
@@ -138,7 +138,7 @@ internal sealed class AfcSession : IAfcFileSystem, IDisposable
         var result = Native.LibimobiledeviceNative.afc_read_directory(_afc, path, out var list);
         if (result != 0) throw new IOException($"AFC không đọc được thư mục {path} (mã {result}).");
         // "." and ".." are dropped so callers see only real entries.
-        try { return (IReadOnlyList<string>)Native.LibimobiledeviceNative.ReadStringArray(list).Where(x => x is not ("." or "..")).ToArray(); }
+        try { return Native.LibimobiledeviceNative.ReadStringArray(list).Where(x => x is not ("." or "..")).ToArray(); }
         finally { _ = Native.LibimobiledeviceNative.afc_dictionary_free(list); }
     });
 
@@ -172,9 +172,9 @@ internal sealed class AfcSession : IAfcFileSystem, IDisposable
         _gate.Wait(ct);
         try
         {
-            // The file is opened in mode 1, and no handle is created when the open fails, so the
+            // The file is opened read-only, and no handle is created when the open fails, so the
             // close in the inner finally runs only for an opened file.
-            var result = Native.LibimobiledeviceNative.afc_file_open(_afc, path, 1, out var handle);
+            var result = Native.LibimobiledeviceNative.afc_file_open(_afc, path, Native.LibimobiledeviceNative.AfcReadOnly, out var handle);
             if (result != 0) throw new IOException($"AFC không mở được {path} (mã {result}).");
             try
             {

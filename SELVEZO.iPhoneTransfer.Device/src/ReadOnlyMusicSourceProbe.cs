@@ -14,7 +14,7 @@ public sealed class ReadOnlyMusicSourceProbe
         public int AudioFound { get; set; }
     }
     private static readonly string[] PhysicalRoots = ["/iTunes_Control/Music", "/iTunes_Control/Media", "/iPod_Control/Music", "/Music"];
-    private static readonly string[] LibraryCandidates = ["/iTunes_Control/iTunes/MediaLibrary.sqlitedb", "/iTunes_Control/iTunes/MediaLibrary.sqlitedb-wal", "/iTunes_Control/iTunes/MediaLibrary.sqlitedb-shm", "/iTunes_Control/iTunes/iTunesDB", "/iTunes_Control/iTunes/iTunesCDB", "/iTunes_Control/iTunes/Library.itdb"];
+    private static readonly string[] LibraryCandidates = [AfcMusicLibraryFetcher.RemoteDatabase, AfcMusicLibraryFetcher.RemoteWal, AfcMusicLibraryFetcher.RemoteShm, "/iTunes_Control/iTunes/iTunesDB", "/iTunes_Control/iTunes/iTunesCDB", "/iTunes_Control/iTunes/Library.itdb"];
     private static readonly HashSet<string> AudioExt = new(StringComparer.OrdinalIgnoreCase) { ".mp3",".m4a",".m4b",".aac",".alac",".wav",".aiff",".aif",".flac",".caf" };
     private readonly ReadOnlyProcessRunner _runner;
     private readonly string _cacheRoot;

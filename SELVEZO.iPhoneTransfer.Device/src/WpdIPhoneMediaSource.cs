@@ -185,7 +185,7 @@ public sealed class WpdIPhoneMediaSource : IProgressiveDeviceMediaSource, IDevic
     }
 
     private static bool IsShellToken(string? sourceObjectId) =>
-        sourceObjectId?.StartsWith("shell-wpd://", StringComparison.OrdinalIgnoreCase) == true;
+        sourceObjectId?.StartsWith(ShellWpdFallbackReader.TokenPrefix, StringComparison.OrdinalIgnoreCase) == true;
 
     public async Task CopyToAsync(string deviceId, MediaItem item, Stream destination, IProgress<long>? bytesProgress, CancellationToken ct)
     {
@@ -497,7 +497,7 @@ public sealed class WpdIPhoneMediaSource : IProgressiveDeviceMediaSource, IDevic
         {
             // An unreadable object yields a placeholder with zero size and minimum time, which the
             // classifier sorts out instead of aborting the scan.
-            return new WpdObjectMetadata(file, fallbackName, 0L, DateTimeOffset.MinValue, null, null, null, null, null, null, null, null, null);
+            return new WpdObjectMetadata(file, fallbackName, 0L, DateTimeOffset.MinValue);
         }
     }
 

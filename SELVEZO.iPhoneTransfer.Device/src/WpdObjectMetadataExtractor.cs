@@ -127,7 +127,7 @@ public static class WpdObjectMetadataExtractor
         try
         {
             var v = Read(t, o, names);
-            return v is null ? (int?)null : Convert.ToInt32(v);
+            return v is null ? null : Convert.ToInt32(v);
         }
         catch { return null; }
     }
@@ -143,7 +143,7 @@ public static class WpdObjectMetadataExtractor
             return g;
         }
 
-        return Guid.TryParse(v?.ToString(), out var parsed) ? parsed : (Guid?)null;
+        return Guid.TryParse(v?.ToString(), out var parsed) ? parsed : null;
     }
 
     /// <summary>
@@ -159,7 +159,7 @@ public static class WpdObjectMetadataExtractor
             {
                 DateTimeOffset d => d,
                 DateTime d => d.Year > 1900 ? new DateTimeOffset(d) : null,
-                _ => DateTimeOffset.TryParse(v?.ToString(), out var parsed) ? parsed : (DateTimeOffset?)null,
+                _ => DateTimeOffset.TryParse(v?.ToString(), out var parsed) ? parsed : null,
             };
 
             if (dto is { } date && date.Year > 1900)
@@ -198,6 +198,6 @@ public static class WpdObjectMetadataExtractor
         }
         catch { /* falls through to TryParse */ }
 
-        return TimeSpan.TryParse(v?.ToString(), out var parsed) ? parsed : (TimeSpan?)null;
+        return TimeSpan.TryParse(v?.ToString(), out var parsed) ? parsed : null;
     }
 }

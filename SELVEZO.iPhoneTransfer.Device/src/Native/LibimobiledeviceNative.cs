@@ -70,8 +70,7 @@ internal static class LibimobiledeviceNative
         // Altered search path makes Windows resolve the DLL's own dependencies from its folder, so
         // the sibling libimobiledevice DLLs load alongside it.
         const uint LOAD_WITH_ALTERED_SEARCH_PATH = 0x00000008;
-        const uint flags = LOAD_WITH_ALTERED_SEARCH_PATH;
-        return LoadLibraryExW(Path.Combine(Directory, Lib), nint.Zero, flags);
+        return LoadLibraryExW(Path.Combine(Directory, Lib), nint.Zero, LOAD_WITH_ALTERED_SEARCH_PATH);
     }
 
     [DllImport(Lib, CallingConvention = CallingConvention.Cdecl)]
