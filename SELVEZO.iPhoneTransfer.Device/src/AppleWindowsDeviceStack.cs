@@ -92,7 +92,7 @@ public sealed class AppleWindowsDeviceStackDetector
         };
         var diagnostic = state switch
         {
-            AppleWindowsStackState.Available => "APPLE_STACK_AVAILABLE: Apple Mobile Device Support/Service detected. R3 does not redistribute Apple binaries.",
+            AppleWindowsStackState.Available => "APPLE_STACK_AVAILABLE: Apple Mobile Device Support/Service detected. SELVEZO does not redistribute Apple binaries.",
             AppleWindowsStackState.Partial => "APPLE_STACK_PARTIAL: Some Apple device components were detected, but the installation is incomplete or in a layout not yet adapted.",
             _ => "APPLE_STACK_NOT_FOUND: Apple Mobile Device Support was not detected in common Windows locations."
         };

@@ -42,7 +42,7 @@ public sealed class MediaLibrarySqliteReader
             try { tracks = await ReadTracksAsync(connection, schema, ct); }
             catch (Exception ex) when (ex is not OperationCanceledException) { notes.Add("Track parser: " + ex.Message); trackSupported = false; }
         }
-        else notes.Add("Không thấy bảng 'item'. Schema Music của iOS này chưa được parser v1.5A nhận dạng.");
+        else notes.Add("Không thấy bảng 'item'. Schema Music của iOS này chưa được parser nhận dạng.");
 
         var playlistSupported = schema.ContainsKey("container") && schema.ContainsKey("container_item");
         IReadOnlyList<DeviceMusicPlaylist> playlists = Array.Empty<DeviceMusicPlaylist>();

@@ -46,7 +46,7 @@ public sealed class ReadOnlyIPhoneMusicLibraryService:IIPhoneMusicLibraryService
   catch(OperationCanceledException){throw;}catch{return null;}
  }
  public async Task<DeviceMusicLibrarySnapshot>RefreshAsync(CancellationToken ct,IProgress<string>? progress=null){
-  var notes=new List<string>{"R3 is read-only: no pair/unpair/reset/put/delete/rename/mkdir/update operation is exposed."};
+  var notes=new List<string>{"The music reader is read-only: no pair/unpair/reset/put/delete/rename/mkdir/update operation is exposed."};
   var apple=_appleStack.Detect();notes.Add(apple.Diagnostic);var tools=_locator.Locate();
   // Every early-exit path clears the cached snapshot so a stale library is not served after the
   // device or tools go away.

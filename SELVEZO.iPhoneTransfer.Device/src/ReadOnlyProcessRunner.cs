@@ -11,7 +11,7 @@ public static class ReadOnlyDeviceCommandPolicy
         // name wherever it lives.
         string name = Path.GetFileNameWithoutExtension(executable);
         if (!AllowedExecutables.Contains(name))
-            throw new InvalidOperationException("v1.5A read-only policy blocked executable: " + name);
+            throw new InvalidOperationException("Read-only policy blocked executable: " + name);
         if (name.Equals("idevicepair", StringComparison.OrdinalIgnoreCase))
         {
             // Options and the values of -u/--udid/--uuid are skipped; exactly one verb,
@@ -27,7 +27,7 @@ public static class ReadOnlyDeviceCommandPolicy
             // No verb, several verbs, or any verb other than "validate" is refused, which blocks
             // pairing or unpairing.
             if (verbs.Count != 1 || !verbs[0].Equals("validate", StringComparison.OrdinalIgnoreCase))
-                throw new InvalidOperationException("v1.5A R3 chỉ cho phép idevicepair validate.");
+                throw new InvalidOperationException("Chỉ cho phép idevicepair validate.");
             return;
         }
         if (name.Equals("afcclient", StringComparison.OrdinalIgnoreCase))
@@ -36,7 +36,7 @@ public static class ReadOnlyDeviceCommandPolicy
             // Arguments with no verb are refused as well as unknown verbs, so a missing command
             // never runs unchecked.
             if (command is null || !AllowedAfcCommands.Contains(command))
-                throw new InvalidOperationException("v1.5A read-only policy blocked AFC command: " + (command ?? "<none>"));
+                throw new InvalidOperationException("Read-only policy blocked AFC command: " + (command ?? "<none>"));
         }
     }
     private static string? FindAfcCommand(IReadOnlyList<string> args)
