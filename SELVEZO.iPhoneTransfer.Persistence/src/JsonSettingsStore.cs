@@ -1,6 +1,5 @@
 using System.Text.Json;
 using SELVEZO.iPhoneTransfer.Core;
-using SystemPath = System.IO.Path;
 
 namespace SELVEZO.iPhoneTransfer.Persistence;
 
@@ -49,7 +48,7 @@ public sealed class JsonSettingsStore : ISettingsStore
     public async Task SaveAsync(AppSettings settings, CancellationToken ct = default)
     {
         StoragePaths.Ensure();
-        Directory.CreateDirectory(SystemPath.GetDirectoryName(_settingsFile)!);
+        Directory.CreateDirectory(Path.GetDirectoryName(_settingsFile)!);
 
         await SaveGate.WaitAsync(ct);
         try
