@@ -181,7 +181,7 @@ public sealed class TransferWorker
                     await companionOut.FlushAsync(ct);
                 }
                 EnsureNonEmpty(companionSourceTemp, "Không đọc được phần chuyển động của Live Photo.");
-                (companionFinal, companionPartial, var keepOriginal) = await ConvertOrKeepAsync(job, companionSourceTemp, companionPartial, companionFinal, companionName, companion.StableId, companionProfile, resolver, conflict, ct);
+                (companionFinal, companionPartial, _) = await ConvertOrKeepAsync(job, companionSourceTemp, companionPartial, companionFinal, companionName, companion.StableId, companionProfile, resolver, conflict, ct);
                 if (companionFinal is null) return false;
             }
             EnsureNonEmpty(companionPartial, "Video Live Photo sau chuyển đổi không hợp lệ.");
